@@ -1,0 +1,25 @@
+namespace QuaraDex.CefSchemeHandlers
+{
+    using Melnoro.Core;
+    using System;
+    using System.Web;
+
+    internal static class ArtifactSchemeHandler
+    {
+        public static RequestResponseData ProcessRequestAsync(String url)
+        {
+            var af = ArtifactTracker.GetArtifactFile(HttpUtility.UrlDecode(url));
+            if (af == null)
+            {
+                // Fail the request
+                return null;
+            }
+
+            RequestResponseData rrd = new RequestResponseData();
+            rrd.Data = af.OpenRead().ReadAllBytes();
+            rrd.MimeType = MimeMapping.GetMimeMapping(af.RelativePath);
+
+            return rrd;
+        }
+    }
+}
