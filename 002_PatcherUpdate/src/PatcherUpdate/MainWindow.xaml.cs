@@ -11,6 +11,7 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using Melnoro.Core;
 using Melnoro.UI;
+using Run = Melnoro.Core.Run;
 
 namespace PatcherUpdate
 {

@@ -50,9 +50,9 @@ namespace Melnoro.EmbeddedAssemblies
 
                 using (var s = entry.Open())
                 {
-                    // One Read is trusted to fill the whole entry length.
+                    // ReadExactly loops, since one Read may return fewer bytes than the entry holds.
                     byte[] assemblyBytes = new byte[entry.Length];
-                    s.Read(assemblyBytes, 0, assemblyBytes.Length);
+                    s.ReadExactly(assemblyBytes, 0, assemblyBytes.Length);
                     return Assembly.Load(assemblyBytes);
                 }
             }
