@@ -40,7 +40,7 @@ namespace Melnoro.Compression
         static ParallelCompressor()
         {
             mStats = new CompressionStats();
-            CompressionTaskScheduler = new LimitedConcurrencyLevelTaskScheduler(Environment.ProcessorCount - 2);
+            CompressionTaskScheduler = new LimitedConcurrencyLevelTaskScheduler(Math.Max(1, Environment.ProcessorCount - 2));
         }
 
         public ParallelCompressor(byte[] uncompressedData)

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Melnoro.Native
 {
@@ -70,6 +72,58 @@ namespace Melnoro.Native
 		public static long GetDiffMemoryUsage(long oldFileSize, long newFileSize)
 		{
 			return NativeMethods.BS_GetDiffMemoryUsage(oldFileSize, newFileSize);
+		}
+
+		/// <summary>
+		/// Reads and sorts the old file once, for several DiffWithPrep calls; throws when it can't.
+		/// </summary>
+		public static unsafe IDiffPrepInterface DiffPrep(string oldFile)
+		{
+			DiffPrepInterface* prep = NativeMethods.BS_DiffPrep(oldFile);
+			if (prep == null)
+			{
+				throw new System.IO.IOException("Failed to read and sort '" + oldFile + "' for diffing.");
+			}
+
+			return new DiffPrepState { mInterface = prep, mFilename = oldFile };
+		}
+
+		/// <summary>
+		/// Writes the uncompressed patch from the prepared old file to newFile.
+		/// </summary>
+		public static unsafe bool DiffWithPrep(IDiffPrepInterface prep, string newFile, string patchFile)
+		{
+			return NativeMethods.BS_DiffWithPrep(((DiffPrepState)prep).mInterface, newFile, patchFile) != 0;
+		}
+
+		public static bool Diff(string oldFile, string newFile, string patchFile)
+		{
+			return NativeMethods.BS_Diff(oldFile, newFile, patchFile) != 0;
+		}
+
+		/// <summary>
+		/// Writes newFile from oldFile and a whole, uncompressed patch; false when the patch is corrupt.
+		/// </summary>
+		public static unsafe bool Patch(string oldFile, byte[] patch, string newFile)
+		{
+			fixed (byte* patchData = patch)
+			{
+				return NativeMethods.BS_Patch(oldFile, patchData, patch.Length, newFile) != 0;
+			}
+		}
+
+		/// <summary>
+		/// The native library's counters, by name, as they stand now.
+		/// </summary>
+		public static unsafe IEnumerable<BSStatPair> GetStats()
+		{
+			if (mStatNames == null)
+			{
+				mStatCount = NativeMethods.BS_GetStatCount();
+				mStatNames = Enumerable.Range(0, mStatCount).Select(stat => new string(NativeMethods.BS_GetStatName(stat))).ToArray();
+			}
+
+			return Enumerable.Range(0, mStatCount).Select(stat => new BSStatPair(mStatNames[stat], NativeMethods.BS_GetStat(stat))).ToArray();
 		}
 	}
 }

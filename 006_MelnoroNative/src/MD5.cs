@@ -26,6 +26,28 @@ namespace Melnoro.Native
 			mContext = NativeMethods.MD5_Initialize();
 		}
 
+		public void Update(byte[] data, int offset, int count)
+		{
+			fixed (byte* bytes = data)
+			{
+				NativeMethods.MD5_Update(mContext, bytes + offset, (ulong)count);
+			}
+		}
+
+		/// <summary>
+		/// The 16-byte digest of the data so far.
+		/// </summary>
+		public byte[] GetDigest()
+		{
+			byte[] digest = new byte[16];
+			fixed (byte* bytes = digest)
+			{
+				NativeMethods.MD5_GetDigest(mContext, bytes);
+			}
+
+			return digest;
+		}
+
 		~MD5()
 		{
 			Dispose(false);

@@ -4,6 +4,22 @@ namespace Melnoro.Native
 	{
 		static ulong mTotalPhysicalMemory;
 
+		static MemoryInfo()
+		{
+			mTotalPhysicalMemory = NativeMethods.MEM_GetTotalPhysicalMemory();
+		}
+
+		/// <summary>
+		/// The physical memory free for use now, read from the system on each call.
+		/// </summary>
+		public static ulong AvailablePhysicalMemory
+		{
+			get
+			{
+				return NativeMethods.MEM_GetAvailablePhysicalMemory();
+			}
+		}
+
 		/// <summary>
 		/// Returns the cached static value; reading it does not query the system.
 		/// </summary>
