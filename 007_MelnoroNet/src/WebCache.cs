@@ -79,6 +79,13 @@ namespace Melnoro.Net
 			/// </summary>
 			public bool WebDownloadProcessor(byte[] sourceData, long totalLength, DateTime? expiry)
 			{
+				// Null data with a total of -1 before any data means the file is missing.
+				if (sourceData == null && totalLength < 0 && mTargetStream == null)
+				{
+					WebCache.UpdateCacheStateError(this, SourceFile);
+					return true;
+				}
+
 				// Setup the target if needed.
 				if (string.IsNullOrEmpty(LocalFile) == true)
 				{

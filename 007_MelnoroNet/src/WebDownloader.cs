@@ -277,7 +277,7 @@ namespace Melnoro.Net
             }
             catch (Exception ex)
             {
-                Log.WriteLine(Severity.Error, "Failed to report file completion of '{0}': {1}", url, written, ex.Message);
+                Log.WriteLine(Severity.Error, "Failed to report file completion of '{0}': {1}", url, ex.Message);
                 Log.WriteException(ex);
             }
         }

@@ -12,6 +12,10 @@ namespace Melnoro.Net
     {
         Relative,
         Absolute,
+        /// <summary>
+        /// On the package's server; the only kind PackageDetails resolves.
+        /// </summary>
+        Remote,
     }
     
     public delegate bool ShouldCacheToMemory (string url, long expectedFileSize);
