@@ -237,7 +237,7 @@ namespace Melnoro.Artifacts
                         {
                             var artifactPath = artifactStorage.Combine(artifact.RootPath, sourceFile.RelativePath);
 
-                            using (var storageStream = artifactStorage.OpenRead(artifactPath, cancellationToken, out fileSize))
+                            using (var storageStream = artifactStorage.OpenRead(artifactPath, cancellationToken, ref fileSize))
                             {
                                 if (storageStream == null)
                                 {

@@ -18,7 +18,12 @@ namespace Melnoro.Artifacts
 		public IStorageLocation Owner { get; internal set; }
 		public IVerificationToken VerificationToken { get; internal set; }
 		public Int64 FileSize { get; internal set; }
-		public String RelativePath { get; internal set; }
+		/// <summary>
+		/// Kept with this machine's separator, so it combines with local folders and matches the
+		/// owner's lookups.
+		/// </summary>
+		public String RelativePath { get { return mRelativePath; } internal set { mRelativePath = Artifact.NormalizeRelativePath(value); } }
+		private String mRelativePath;
 		public IReadOnlyList<String> SourceFiles { get; internal set; }
 		public Boolean IsDataFile { get; internal set; }
 		public Boolean IsSourceFile { get; internal set; }

@@ -95,7 +95,7 @@ namespace Melnoro.Artifacts
             lock (CurrentArtifactFileName)
             {
                 var currentArtifacts = GetDeployedArtifacts(localPath);
-                var resultArray = FilterArtifacts(currentArtifacts, artifactNames);
+                var resultArray = currentArtifacts.Where(name => !artifactNames.Any(removed => string.Equals(removed.Name, name.Name, StringComparison.InvariantCultureIgnoreCase))).ToArray();
 
                 if(!currentArtifacts.SequenceEqual(resultArray))
                 {

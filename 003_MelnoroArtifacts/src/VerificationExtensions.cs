@@ -36,7 +36,7 @@ namespace Melnoro.Artifacts
 
 			var asOurs = other as T;
 			if (asOurs == null)
-				return typeof(VerificationTokenMD5).Name.CompareTo(other.GetType().Name);
+				return typeof(T).Name.CompareTo(other.GetType().Name);
 
 			// Two tokens of type T compare as equal here, so any comparison of their contents is
 			// left to the caller.

@@ -28,9 +28,9 @@ namespace Melnoro.Artifacts
                 throw new ArgumentNullException("hexString");
             }
             // The first 2 hex characters hold the chunk-size byte, and each digest takes 2 *
-            // DigestSize characters. For example, a token for two chunks has 2 + 2 * 32 = 66
+            // MD5Length characters. For example, a token for two chunks has 2 + 2 * 32 = 66
             // characters.
-            if(hexString.Length < 2 || hexString.Length % 2 != 0 || (hexString.Length - 2) % (2 * MD5Helper.DigestSize) != 0)
+            if(hexString.Length < 2 || hexString.Length % 2 != 0 || (hexString.Length - 2) % (2 * MD5Helper.MD5Length) != 0)
             {
                 throw new ArgumentOutOfRangeException("hexString", string.Format("Expected 2 + n * {0} characters, got {1}.", 2 * 16, hexString.Length));
             }
@@ -50,22 +50,22 @@ namespace Melnoro.Artifacts
             List<byte[]> md5s = new List<byte[]>();
             mMD5s = md5s;
 
-            // The length check above makes data.Length - 1 a multiple of DigestSize, so each copy
+            // The length check above makes data.Length - 1 a multiple of MD5Length, so each copy
             // stays inside data. If only the size byte is present, the token has no digests.
             while(n < data.Length)
             {
-                byte[] digest = new byte[MD5Helper.DigestSize];
+                byte[] digest = new byte[MD5Helper.MD5Length];
 
-                System.Array.Copy(data, n, digest, 0, MD5Helper.DigestSize);
+                System.Array.Copy(data, n, digest, 0, MD5Helper.MD5Length);
                 md5s.Add(digest);
-                n += MD5Helper.DigestSize;
+                n += MD5Helper.MD5Length;
             }
         }
 
         /// <summary>
-        /// Creates a new ChunkedMD5 from a precomputed list of md5s. Each md5 must be of size MD5Helper.DigestSize.
+        /// Creates a new ChunkedMD5 from a precomputed list of md5s. Each md5 must be of size MD5Helper.MD5Length.
         /// </summary>
-        /// <param name="md5s">The md5s. Each md5 must be of size MD5Helper.DigestSize. </param>
+        /// <param name="md5s">The md5s. Each md5 must be of size MD5Helper.MD5Length. </param>
         private VerificationTokenChunkedMD5(IReadOnlyList<byte[]> md5s)
         {
             if(md5s == null)
@@ -85,9 +85,9 @@ namespace Melnoro.Artifacts
                 }
 
                 int num = originalMd5.Length;
-                if(num != MD5Helper.DigestSize)
+                if(num != MD5Helper.MD5Length)
                 {
-                    throw new ArgumentOutOfRangeException("data", string.Format("Expected {0} bytes, got {1}.", MD5Helper.DigestSize, num));
+                    throw new ArgumentOutOfRangeException("data", string.Format("Expected {0} bytes, got {1}.", MD5Helper.MD5Length, num));
                 }
                 byte[] md5 = new byte[num];
                 System.Array.Copy(originalMd5, md5, num);
@@ -158,7 +158,7 @@ namespace Melnoro.Artifacts
 
         public IReadOnlyList<byte> ToBinary()
         {
-            byte[] array = new byte[1 + MD5Helper.DigestSize * mMD5s.Count];
+            byte[] array = new byte[1 + MD5Helper.MD5Length * mMD5s.Count];
             int chunkSize;
             // This counts the shifts from ChunkSize >> 1 down to zero. 2^23 takes 24 shifts, so
             // array[0] becomes 24, the exponent the hex constructor requires.
@@ -166,7 +166,7 @@ namespace Melnoro.Artifacts
             {
                 ++array[0];
             }
-            // The digests follow the size byte in chunk order, giving 1 + DigestSize * count
+            // The digests follow the size byte in chunk order, giving 1 + MD5Length * count
             // bytes.
             int num2 = 1;
             foreach(byte[] current in mMD5s)

@@ -16,7 +16,7 @@ namespace Melnoro.Artifacts
         private VerificationTokenMD5() { }
 
         /// <summary>
-        /// Parses exactly 2 * DigestSize hex characters into one digest.
+        /// Parses exactly 2 * MD5Length hex characters into one digest.
         /// </summary>
         public VerificationTokenMD5(string hexString)
         {
@@ -24,9 +24,9 @@ namespace Melnoro.Artifacts
             {
                 throw new ArgumentNullException("hexString");
             }
-            if(hexString.Length != MD5Helper.DigestSize * 2)
+            if(hexString.Length != MD5Helper.MD5Length * 2)
             {
-                throw new ArgumentOutOfRangeException("hexString", string.Format("Expected {0} characters, got {1}.", MD5Helper.DigestSize * 2, hexString.Length));
+                throw new ArgumentOutOfRangeException("hexString", string.Format("Expected {0} characters, got {1}.", MD5Helper.MD5Length * 2, hexString.Length));
             }
 
             mData = MD5Helper.HexStringToByteArray(hexString);
@@ -42,9 +42,9 @@ namespace Melnoro.Artifacts
                 throw new ArgumentNullException("data");
             }
             int numBytes = data.Count;
-            if(numBytes != MD5Helper.DigestSize)
+            if(numBytes != MD5Helper.MD5Length)
             {
-                throw new ArgumentOutOfRangeException("data", string.Format("Expected {0} bytes, got {1}.", MD5Helper.DigestSize, numBytes));
+                throw new ArgumentOutOfRangeException("data", string.Format("Expected {0} bytes, got {1}.", MD5Helper.MD5Length, numBytes));
             }
 
             // The bytes are copied, so later changes to the source list do not reach this token.
