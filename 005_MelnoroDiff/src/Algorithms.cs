@@ -13,7 +13,7 @@ namespace Melnoro.Diff
 		{
 			switch (algorithm)
 			{
-				case PatchAlgorithm.BSPatch: return BSPatch.GetDiffMemoryUsage(oldFileSize, newFileSize);
+				case PatchAlgorithm.BSDiff: return BSPatch.GetDiffMemoryUsage(oldFileSize, newFileSize);
 				default: throw new ArgumentOutOfRangeException(nameof(algorithm));
 			}
 		}
@@ -22,7 +22,7 @@ namespace Melnoro.Diff
 		{
 			switch (algorithm)
 			{
-				case PatchAlgorithm.BSPatch: return BSPatch.Diff(oldFile, newFile, outputPatchFile);
+				case PatchAlgorithm.BSDiff: return BSPatch.Diff(oldFile, newFile, outputPatchFile);
 				default: throw new ArgumentOutOfRangeException(nameof(algorithm));
 			}
 		}
@@ -31,7 +31,7 @@ namespace Melnoro.Diff
 		{
 			switch (algorithm)
 			{
-				case PatchAlgorithm.BSPatch: return BSPatch.Patch(oldFile, patchFile, outputNewFile);
+				case PatchAlgorithm.BSDiff: return BSPatch.Patch(oldFile, patchFile, outputNewFile);
 				default: throw new ArgumentOutOfRangeException(nameof(algorithm));
 			}
 		}
