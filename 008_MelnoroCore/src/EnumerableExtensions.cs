@@ -13,6 +13,14 @@ namespace Melnoro.Core
             }
         }
 
+        public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+        {
+            foreach (T item in items)
+            {
+                collection.Add(item);
+            }
+        }
+
         /// <summary>
         /// The value of key, added as a new TValue when missing.
         /// </summary>

@@ -9,6 +9,10 @@ namespace QuaraDex
 		User = 0,
 		Patcher = 1,
 		UI = 2,
-		Game = 3
+		Game = 3,
+		/// <summary>
+		/// A repair the game needs, offered by the patcher itself.
+		/// </summary>
+		GameRequired = 4
 	}
 }

@@ -20,6 +20,10 @@ namespace QuaraDex
 		Patcher,
 		UI,
 		Game,
+		/// <summary>
+		/// Not a package the patcher records.
+		/// </summary>
+		None,
 	}
 
 

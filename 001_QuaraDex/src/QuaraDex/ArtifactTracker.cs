@@ -17,12 +17,6 @@ using Melnoro.Net;
 namespace QuaraDex
 {
     /// <summary>
-    /// Raised only for game artifacts, when the set of processes running from their install folder
-    /// changes between empty and non-empty.
-    /// </summary>
-    internal delegate void ArtifactProcessesRunningChanged(string name, bool areRunning);
-
-    /// <summary>
     /// Manages the local artifact data.
     /// </summary>
     internal static class ArtifactTracker

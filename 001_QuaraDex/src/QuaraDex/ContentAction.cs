@@ -364,7 +364,7 @@ namespace QuaraDex
                         foreach(var check in mActions)
                         {
                             // Zero-priority actions are picked even when the allowed set is empty.
-                            if ((check.Priority == ActionPriority.Zero) || mAllowedActionPriorities.Contains(check.Priority))
+                            if ((check.Priority == ActionPriority.User) || mAllowedActionPriorities.Contains(check.Priority))
                             {
                                 current = check;
                                 break;
@@ -646,7 +646,7 @@ namespace QuaraDex
             // A required repair runs only while GameRequired is allowed. An optional one has
             // priority Zero, so it runs whenever reached regardless of the allowed set, and the
             // user may cancel it.
-            Priority = required ? ActionPriority.GameRequired : ActionPriority.Zero;
+            Priority = required ? ActionPriority.GameRequired : ActionPriority.User;
             mArtifactInfo = artifactInfo;
         }
 

@@ -10,6 +10,7 @@ using Melnoro.Core;
 using Melnoro.Net;
 using Melnoro.UI;
 using Melnoro.Diff;
+using ConfigurationStorage = Melnoro.Core.Configuration;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -832,11 +833,11 @@ namespace QuaraDex
                     // Packages are checked in ascending Kind order. When DisablePatcherUpdates is
                     // set, only Game packages remain.
                     var packages = configuration.DefaultPackages
-                        .Concat(new KeyValuePair<string, PackageLocation>("Patcher", new PackageLocation
+                        .Concat(new[] { new KeyValuePair<string, PackageLocation>("Patcher", new PackageLocation
                         {
                             Location = "https://cdn.patcher.example/Game/Production/PatcherCode/package.json",
                             OverrideKind = ArtifactKind.Patcher,
-                        }))
+                        }) })
                         .OrderBy(pair => pair.Value.Kind)
                         .Where( loc => !App.Get.DisablePatcherUpdates || loc.Value.Kind == ArtifactKind.Game )
                         .ToArray();

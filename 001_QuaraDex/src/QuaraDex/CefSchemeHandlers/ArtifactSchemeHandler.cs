@@ -16,8 +16,8 @@ namespace QuaraDex.CefSchemeHandlers
             }
 
             RequestResponseData rrd = new RequestResponseData();
-            rrd.Data = af.OpenRead().ReadAllBytes();
-            rrd.MimeType = MimeMapping.GetMimeMapping(af.RelativePath);
+            rrd.Data = af.OpenRead(null).ReadAllBytes();
+            rrd.MimeType = MimeTypes.GetMimeType(af.RelativePath);
 
             return rrd;
         }

@@ -22,7 +22,7 @@ namespace QuaraDex.CefSchemeHandlers
             }
 
             RequestResponseData rrd = new RequestResponseData();
-            rrd.MimeType = MimeMapping.GetMimeMapping(uri.AbsolutePath);
+            rrd.MimeType = MimeTypes.GetMimeType(uri.AbsolutePath);
             rrd.Data = ri.GetStream().ReadAllBytes();
 
             return rrd;

@@ -3,6 +3,7 @@ namespace QuaraDex.Interop
     using Melnoro.Core;
     using Melnoro.Net;
     using Melnoro.UI;
+    using ConfigurationStorage = Melnoro.Core.Configuration;
     using System;
     using System.Globalization;
     using System.IO;
@@ -322,7 +323,7 @@ namespace QuaraDex.Interop
                 return false;
             }
 
-            ContentActions.Add(new ContentAction_Repair(title, "repair", info, isGameInitiated: false));
+            ContentActions.Add(new ContentAction_Repair(title, "repair", info, required: false));
 
             return true;
         }
