@@ -37,10 +37,11 @@ namespace Melnoro.Tests
     }
 
     /// <summary>
-    /// The tests that point Configuration at a file of their own, which they can't do at once.
+    /// The tests that point Configuration at a file of their own, which they can't do at once,
+    /// and those of the launcher, whose ArtifactTracker reads it once.
     /// </summary>
     [CollectionDefinition(Name)]
-    public class ConfigurationCollection
+    public class ConfigurationCollection : ICollectionFixture<LauncherFixture>
     {
         public const string Name = "Configuration";
     }

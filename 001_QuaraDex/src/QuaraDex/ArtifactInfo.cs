@@ -64,7 +64,7 @@ namespace QuaraDex
                 {
                     ProcessMonitoring.ProcessChangeEvent += ProcessMonitoring_ProcessChangeEvent;
 
-                    var processes = ProcessMonitoring.GetProcessesExecutingIn(InstallPath);
+                    var processes = ProcessMonitoring.GetProcessesExecutingIn(InstallPath + Path.DirectorySeparatorChar);
                     foreach (var process in processes)
                     {
                         ProcessMonitoring_ProcessChangeEvent(ProcessChangeType.Add, process.Key, process.Value);
@@ -84,9 +84,9 @@ namespace QuaraDex
 
                 if (type == ProcessChangeType.Add)
                 {
-                    // Any process whose path starts with the install path, ignoring case, counts
-                    // as running from it.
-                    if (path.StartsWith(InstallPath, StringComparison.InvariantCultureIgnoreCase))
+                    // Any process whose path starts with the install path and a separator, ignoring
+                    // case, counts as running from it; a sibling folder such as "Game2" does not.
+                    if (path.StartsWith(InstallPath + Path.DirectorySeparatorChar, StringComparison.InvariantCultureIgnoreCase))
                     {
                         Log.WriteLine("The application (process id {0}) is running in the {1} install directory: '{2}'", id, Name, path);
                         mProcessesRunning.Add(id);

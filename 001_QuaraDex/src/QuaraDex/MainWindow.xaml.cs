@@ -1220,7 +1220,7 @@ namespace QuaraDex
             if (request.TransitionType == (TransitionType.ForwardBack | TransitionType.Explicit))
             {
                 Log.WriteLine(Severity.Diagnostic, "Cef.OnBeforeBrowse: forward and back are disabled.");
-                return false;
+                return true;
             }
 
             // Check the url is valid

@@ -74,6 +74,7 @@ namespace QuaraDex
 
             Storage.RegisterProvider(new WebStorageProvider(Path.Combine(Constants.ContentDirectory, "!download!")));
             Storage.RegisterProvider(new ArtifactStorageProvider());
+            Storage.RegisterProvider(new ResourceStorageProvider());
 
             var settings = new CefSettings();
             settings.LogFile = Constants.ChromiumLog;

@@ -35,11 +35,13 @@ namespace QuaraDex.Interop
                 {
                     Completed = bytesProcessed;
                     Total = bytesTotal;
+                }
 
-                    if (Completed == Total)
-                    {
-                        Tracker.UpdateUICallback(null);
-                    }
+                // Outside this progress's lock: the callback takes the stages lock and then each
+                // progress's, as the timer does.
+                if (bytesProcessed == bytesTotal)
+                {
+                    Tracker.UpdateUICallback(null);
                 }
             }
         }
