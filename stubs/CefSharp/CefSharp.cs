@@ -214,38 +214,28 @@ namespace CefSharp
 
     public class CefSettings
     {
-        public string LogFile { get; set; }
+        private readonly List<CefCustomScheme> mCustomSchemes = new List<CefCustomScheme>();
 
-        /// <summary>
-        /// The schemes registered, in order.
-        /// </summary>
-        public List<CefCustomScheme> CefCustomSchemes { get; } = new List<CefCustomScheme>();
+        public string LogFile { get; set; }
 
         public void RegisterScheme(CefCustomScheme scheme)
         {
-            CefCustomSchemes.Add(scheme);
+            mCustomSchemes.Add(scheme);
         }
     }
 
     /// <summary>
-    /// The browser process: the stand-in only keeps the settings it is started with.
+    /// The browser process, which the stand-in does not start.
     /// </summary>
     public static class Cef
     {
-        public static bool IsInitialized { get; private set; }
-
-        public static CefSettings Settings { get; private set; }
-
         public static bool Initialize(CefSettings settings)
         {
-            Settings = settings;
-            IsInitialized = true;
             return true;
         }
 
         public static void Shutdown()
         {
-            IsInitialized = false;
         }
     }
 

@@ -28,7 +28,7 @@ namespace CefSharp.Wpf
         /// <summary>
         /// The objects given to the page's scripts, by name.
         /// </summary>
-        public Dictionary<string, object> JavascriptObjects { get; } = new Dictionary<string, object>();
+        private readonly Dictionary<string, object> mJavascriptObjects = new Dictionary<string, object>();
 
         public event EventHandler<StatusMessageEventArgs> StatusMessage;
 
@@ -47,7 +47,7 @@ namespace CefSharp.Wpf
 
         public void RegisterAsyncJsObject(string name, object objectToBind, BindingOptions options = null)
         {
-            JavascriptObjects[name] = objectToBind;
+            mJavascriptObjects[name] = objectToBind;
         }
 
         private class Settings : IBrowserSettings
