@@ -54,17 +54,20 @@ namespace Melnoro.Tests
         }
 
         [Fact]
-        public void V2SyncsIntoEmptyFolder()
+        public void V2SyncsFromServerIntoEmptyFolder()
         {
-            string folder = TestArtifacts.WriteV2(TestFolder.Create(), TestArtifacts.GameFiles());
-            Artifact artifact = Artifact.LoadFrom(folder, BuildName);
-            Assert.True(artifact.IsValid);
+            using (var server = new TestServer())
+            {
+                string url = TestArtifacts.Serve(server, TestArtifacts.WriteV2(TestFolder.Create(), TestArtifacts.GameFiles()), "Game/" + BuildName);
+                Artifact artifact = Artifact.LoadFrom(url, BuildName);
+                Assert.True(artifact.IsValid);
 
-            string local = TestFolder.Create();
-            Assert.True(artifact.SyncTo(local));
+                string local = TestFolder.Create();
+                Assert.True(artifact.SyncTo(local));
 
-            AssertHoldsFiles(local);
-            Assert.True(artifact.GetLocal(local).FastValidate());
+                AssertHoldsFiles(local);
+                Assert.True(artifact.GetLocal(local).FastValidate());
+            }
         }
 
         [Fact]
