@@ -69,6 +69,7 @@ namespace Melnoro.Core
                 }
             }
         }
+
         /// <summary>
         /// Reads to the end of the stream, handing each block read to processor, until it returns
         /// false.
