@@ -39,7 +39,7 @@ namespace Melnoro.Net
         // or returns 0. If "no-cache" or "no-store" are found (and only 0 if they are found)
         public static int? GetResponseExpiry (this WebResponse response)
         {
-            string cacheControl = response.SupportsHeaders && response.Headers.HasKeys() &&
+            string cacheControl = response.SupportsHeaders && response.Headers.Count > 0 &&
                                   response.Headers.AllKeys.Contains ("Cache-Control", StringComparer.InvariantCultureIgnoreCase)
                                       ? response.Headers ["Cache-Control"]
                                       : null;
@@ -82,7 +82,7 @@ namespace Melnoro.Net
         /// </summary>
         public static WebResponseRange GetResponseRange (this WebResponse response)
         {
-            string contentRange = response.SupportsHeaders && response.Headers.HasKeys() &&
+            string contentRange = response.SupportsHeaders && response.Headers.Count > 0 &&
                                   response.Headers.AllKeys.Contains ("Content-Range", StringComparer.InvariantCultureIgnoreCase)
                                       ? response.Headers ["Content-Range"]
                                       : null;

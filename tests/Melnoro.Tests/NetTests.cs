@@ -60,10 +60,17 @@ namespace Melnoro.Tests
             {
                 server.Files["/Game/Production/package.json"] = Encoding.UTF8.GetBytes(
                     "{ \"Current\": [ { \"Kind\": \"Remote\", \"Path\": \"Game-2018-05-23_86194\" }, { \"Kind\": \"Relative\", \"Path\": \"ignored\" } ] }");
+                server.CacheControl["/Game/Production/package.json"] = "no-cache";
 
                 var paths = PackageDetails.GetResolvedPaths(server.Root + "Game/Production/package.json").ToArray();
 
                 Assert.Equal(new[] { server.Root + "Game/Production/Game-2018-05-23_86194" }, paths);
+
+                // A build published later is seen at once, as the server forbids caching.
+                server.Files["/Game/Production/package.json"] = Encoding.UTF8.GetBytes(
+                    "{ \"Current\": [ { \"Kind\": \"Remote\", \"Path\": \"Game-2018-06-01_86500\" } ] }");
+                Assert.Equal(new[] { server.Root + "Game/Production/Game-2018-06-01_86500" },
+                             PackageDetails.GetResolvedPaths(server.Root + "Game/Production/package.json"));
                 Assert.Empty(PackageDetails.GetResolvedPaths(server.Root + "Game/Production/missing.json"));
             }
         }
