@@ -1,22 +1,54 @@
 namespace Melnoro.Tests
 {
+    using System;
     using System.IO;
+    using System.Runtime.CompilerServices;
     using System.Threading;
     using CefSharp;
+    using Melnoro.Artifacts;
     using Melnoro.Core;
     using QuaraDex;
 
     /// <summary>
     /// The launcher's storages as Patcher.Initialize registers them, with settings in a file of
-    /// the tests' own, before anything touches ArtifactTracker.
+    /// the tests' own and a game installed at an earlier run, then ArtifactTracker's start.
     /// </summary>
-    public class LauncherFixture
+    public class LauncherFixture : IDisposable
     {
+        /// <summary>
+        /// The game's package key; its builds are named after it, as the shipped "Game" is.
+        /// </summary>
+        public static readonly string GameKey = "Game" + Guid.NewGuid().ToString("N");
+
+        public static readonly string GameFolder = Path.Combine(Constants.ContentDirectory, GameKey);
+
+        /// <summary>
+        /// A folder left by an older build of the game, which the tracker's start deletes.
+        /// </summary>
+        public static readonly string OldBuildFolder = GameFolder + "_2018-01-02_10-00-00_80000";
+
         public LauncherFixture()
         {
             Configuration.FilePath = Path.Combine(TestFolder.Create(), "Configuration.json");
             Storage.RegisterProvider(new ArtifactStorageProvider());
             Storage.RegisterProvider(new ResourceStorageProvider());
+
+            // As ArtifactTracker.ProcessArtifact installs and registers a game.
+            Artifact build = Artifact.LoadFrom(TestArtifacts.WriteV1(Path.Combine(TestFolder.Create(), GameKey + "_2018-05-23_23-38-13_86194"), TestArtifacts.GameFiles()));
+            build.SyncTo(GameFolder);
+            Configuration game = Configuration.Get("Artifacts").GetSubKey(GameKey);
+            game["name"] = build.BaseName;
+            game["location"] = build.RootPath;
+            game["isUI"] = false.ToString();
+            Directory.CreateDirectory(OldBuildFolder);
+
+            RuntimeHelpers.RunClassConstructor(typeof(ArtifactTracker).TypeHandle);
+        }
+
+        public void Dispose()
+        {
+            Pathing.SafeDelete(GameFolder);
+            Pathing.SafeDelete(OldBuildFolder);
         }
     }
 

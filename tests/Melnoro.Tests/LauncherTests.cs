@@ -95,6 +95,14 @@ namespace Melnoro.Tests
         }
 
         [Fact]
+        public void TrackerStartKeepsInstalledGameAndDeletesOldBuild()
+        {
+            Assert.Equal(LocalArtifactState.Verified, ArtifactTracker.GetState(LauncherFixture.GameKey));
+            Assert.True(ArtifactTracker.Get(LauncherFixture.GameKey).FastValidate());
+            Assert.False(Directory.Exists(LauncherFixture.OldBuildFolder));
+        }
+
+        [Fact]
         public void TelemetryReachesServerFromSettings()
         {
             using (var server = new TestServer())

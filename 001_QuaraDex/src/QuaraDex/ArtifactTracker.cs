@@ -343,14 +343,16 @@ namespace QuaraDex
             {
                 HashSet<string> registeredNames;
                 HashSet<string> registeredBaseNames;
+                HashSet<string> registeredInstallPaths;
 
                 lock(mArtifacts)
                 {
                     // A folder on disk is deleted when its Name belongs to a registered artifact
-                    // but its BaseName matches none. This removes builds that are no longer
-                    // registered.
+                    // but its BaseName matches none, unless it is a registered entry's install
+                    // folder. This removes builds that are no longer registered.
                     registeredNames = mArtifacts.Values.Select((artifact) => { return artifact.Artifact.Name; }).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
                     registeredBaseNames = mArtifacts.Values.Select((artifact) => { return artifact.Artifact.BaseName; }).ToHashSet(StringComparer.InvariantCultureIgnoreCase); 
+                    registeredInstallPaths = mArtifacts.Values.Select((artifact) => { return artifact.InstallPath; }).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
                 }
 
                 IEnumerable<string> artifactsOnDisk = Directory.EnumerateDirectories(contentDir);
@@ -359,7 +361,7 @@ namespace QuaraDex
                 {
                     ArtifactName nameOnDisk = new ArtifactName(artifactOnDisk);
 
-                    if (registeredNames.Contains(nameOnDisk.Name) && !registeredBaseNames.Contains(nameOnDisk.BaseName))
+                    if (registeredNames.Contains(nameOnDisk.Name) && !registeredBaseNames.Contains(nameOnDisk.BaseName) && !registeredInstallPaths.Contains(artifactOnDisk))
                     {
                         string path = Path.Combine(contentDir, artifactOnDisk);
 
