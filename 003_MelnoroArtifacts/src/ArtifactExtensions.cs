@@ -208,7 +208,8 @@ namespace Melnoro.Artifacts
             var processor = new ReportProcessor();
 
             // The extraneous-file search runs only when extraneousFilePath is non-empty.
-            return ArtifactSync.CompareLocal(processor, localPath, extraneousFilePath, artifact);
+            ArtifactSync.CompareLocal(processor, localPath, extraneousFilePath, artifact);
+            return processor.MismatchesFound == false;
         }
 
         /// <summary>

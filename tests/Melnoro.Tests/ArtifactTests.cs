@@ -78,16 +78,19 @@ namespace Melnoro.Tests
                 string url = TestArtifacts.Serve(server, TestArtifacts.WriteV1(TestFolder.Create(), TestArtifacts.GameFiles()), "Game/" + BuildName);
                 string copyFolder = TestFolder.Create();
 
-                Artifact copy = Artifact.LoadFrom(url).CopyTo(copyFolder, null, null);
+                Artifact remote = Artifact.LoadFrom(url);
+                Artifact copy = remote.CopyTo(copyFolder, null, null);
 
                 Assert.Equal(BuildName, copy.OriginalName);
                 Assert.True(copy.Verify());
                 Assert.True(copy.FastValidate());
+                Assert.True(remote.Verify(copyFolder));
 
                 // Same size, other bytes: only the full check sees it.
                 File.WriteAllText(TestArtifacts.LocalPath(copyFolder, "Game.exe"), "GAME EXECUTABLE");
                 Assert.True(copy.FastValidate());
                 Assert.False(Artifact.LoadFrom(copyFolder).Verify());
+                Assert.False(remote.Verify(copyFolder));
 
                 File.WriteAllText(TestArtifacts.LocalPath(copyFolder, @"bin\engine.dll"), "short");
                 Assert.False(copy.GetLocal(copyFolder).FastValidate());
