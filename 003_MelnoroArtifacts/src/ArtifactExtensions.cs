@@ -238,7 +238,7 @@ namespace Melnoro.Artifacts
                         {
                             var artifactPath = artifactStorage.Combine(artifact.RootPath, sourceFile.RelativePath);
 
-                            using (var storageStream = artifactStorage.OpenRead(artifactPath, cancellationToken, ref fileSize))
+                            using (var storageStream = artifactStorage.OpenRead(artifactPath, cancellationToken, out fileSize))
                             {
                                 if (storageStream == null)
                                 {

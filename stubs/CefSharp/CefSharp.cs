@@ -9,34 +9,28 @@ namespace CefSharp
     using System.IO;
     using System.Security.Cryptography.X509Certificates;
 
-    public enum CefState { Default, Enabled, Disabled }
+    public enum CefState { Enabled, Disabled }
 
-    public enum CefReturnValue { Cancel, Continue, ContinueAsync }
+    public enum CefReturnValue { Cancel, ContinueAsync }
 
     [Flags]
     public enum TransitionType : uint
     {
-        LinkClicked = 0,
         Explicit = 1,
-        AutoSubFrame = 3,
-        ManualSubFrame = 4,
-        FormSubmit = 7,
-        Reload = 8,
         ForwardBack = 0x01000000,
     }
 
-    public enum WindowOpenDisposition { Unknown, CurrentTab, SingletonTab, NewForegroundTab, NewBackgroundTab, NewPopup, NewWindow, SaveToDisk, OffTheRecord, IgnoreAction }
+    public enum WindowOpenDisposition { }
 
-    public enum CefErrorCode { None = 0, Failed = -2, Aborted = -3, CertCommonNameInvalid = -200 }
+    public enum CefErrorCode { }
 
-    public enum CefTerminationStatus { AbnormalTermination, ProcessWasKilled, ProcessCrashed }
+    public enum CefTerminationStatus { }
 
-    public enum UrlRequestStatus { Unknown, Success, IoPending, Canceled, Failed }
+    public enum UrlRequestStatus { }
 
-    public enum CefMenuCommand { NotFound = -1, Back = 100, Forward = 101, Reload = 102 }
+    public enum CefMenuCommand { }
 
-    [Flags]
-    public enum CefEventFlags : uint { None = 0, ShiftDown = 2, ControlDown = 4, AltDown = 8 }
+    public enum CefEventFlags { }
 
     public interface IWebBrowser
     {

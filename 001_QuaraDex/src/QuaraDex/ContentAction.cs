@@ -363,7 +363,7 @@ namespace QuaraDex
                         // Select the first action (the list is ordered by priority) that is either zero priority or currently allowed.
                         foreach(var check in mActions)
                         {
-                            // Zero-priority actions are picked even when the allowed set is empty.
+                            // User-priority actions are picked even when the allowed set is empty.
                             if ((check.Priority == ActionPriority.User) || mAllowedActionPriorities.Contains(check.Priority))
                             {
                                 current = check;
@@ -644,7 +644,7 @@ namespace QuaraDex
         {
             CanCancel = !required;
             // A required repair runs only while GameRequired is allowed. An optional one has
-            // priority Zero, so it runs whenever reached regardless of the allowed set, and the
+            // priority User, so it runs whenever reached regardless of the allowed set, and the
             // user may cancel it.
             Priority = required ? ActionPriority.GameRequired : ActionPriority.User;
             mArtifactInfo = artifactInfo;
