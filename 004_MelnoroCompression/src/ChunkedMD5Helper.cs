@@ -37,7 +37,8 @@ namespace Melnoro.Compression
             stream.ProcessRead(length, data =>
             {
                 int dataPosition = 0;
-                while (dataPosition < data.Length)
+                // Stops within the block too once the callback has said no.
+                while (keepProcessing && dataPosition < data.Length)
                 {
                     int toRead = Math.Min(chunkSize - currentPosition, data.Length - dataPosition);
                     current.Update(data, dataPosition, toRead);

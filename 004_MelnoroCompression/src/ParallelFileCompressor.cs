@@ -24,7 +24,18 @@ namespace Melnoro.Compression
             mOnComplete = onComplete;
             mMetadata = new CompressedFileMetadata(ChunkSize, SourceFile.Length);
             Task t = new Task(QueueCompressionTasks, TaskCreationOptions.LongRunning);
+            t.ContinueWith(Fail, TaskContinuationOptions.OnlyOnFaulted);
             t.Start();
+        }
+
+        /// <summary>
+        /// A background task that throws ends the adding, so the other task stops too, and hands
+        /// its exception to Wait and Completion instead of leaving them blocked.
+        /// </summary>
+        void Fail(Task failed)
+        {
+            mPendingCompressions.CompleteAdding();
+            mCompletion.TrySetException(failed.Exception.InnerExceptions);
         }
 
         public void Wait()
@@ -51,6 +62,7 @@ namespace Melnoro.Compression
             using (var file = SourceFile.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 Task t = new Task(WriteFileTask, TaskCreationOptions.LongRunning);
+                t.ContinueWith(Fail, TaskContinuationOptions.OnlyOnFaulted);
                 t.Start();
 
                 file.ProcessBlockRead(SourceFile.Length, data =>
@@ -113,7 +125,8 @@ namespace Melnoro.Compression
                             long offset = meta.ChunkSize;
                             offset *= index;
                             long size = Math.Min(meta.ChunkSize, result.Length - offset);
-                            Algorithms.Decompress(chunk.Algorithm, buffer, 0, (ulong)buffer.Length, result, (ulong)offset, (ulong)size);
+                            if (!Algorithms.Decompress(chunk.Algorithm, buffer, 0, (ulong)buffer.Length, result, (ulong)offset, (ulong)size))
+                                throw new InvalidDataException($"Chunk {index} of '{compressedFile}' does not decompress.");
                         }, TaskCreationOptions.LongRunning);
                     tasks[i] = t;
                     t.Start();
@@ -151,13 +164,17 @@ namespace Melnoro.Compression
                                     offset *= index;
                                     long size = Math.Min(meta.ChunkSize, meta.UncompressedSize - offset);
                                     byte[] decompressedData = new byte[size];
-                                    Algorithms.Decompress(chunk.Algorithm, compressedData, 0, (ulong)compressedData.Length, decompressedData, 0, (ulong)size);
+                                    if (!Algorithms.Decompress(chunk.Algorithm, compressedData, 0, (ulong)compressedData.Length, decompressedData, 0, (ulong)size))
+                                        throw new InvalidDataException($"Chunk {index} of '{compressedFile}' does not decompress.");
                                     return decompressedData;
                                 }, TaskCreationOptions.LongRunning);
                                 t.Start();
                                 tasks.Add(t);
                             }
                         }, TaskCreationOptions.LongRunning);
+                    // A chunk that can't be read, in a cut file say, reaches the loop below as a
+                    // failed task, so Take does not wait for chunks that never come.
+                    parent.ContinueWith(failed => tasks.Add(Task.FromException<byte[]>(failed.Exception.InnerException)), TaskContinuationOptions.OnlyOnFaulted);
                     parent.Start();
 
                     for (int i = 0; i < meta.Count; i++)

@@ -33,8 +33,9 @@ namespace Melnoro.Native
 				throw new ArgumentOutOfRangeException("sourceOffset");
 			}
 
-			// Example: a 10-byte array accepts offset 8 with length 2 but rejects length 3.
-			if (sourceOffset + sourceLength > sourceSize)
+			// Example: a 10-byte array accepts offset 8 with length 2 but rejects length 3. The
+			// length is compared with the room left, so no sum can wrap around.
+			if (sourceLength > sourceSize - sourceOffset)
 			{
 				throw new ArgumentOutOfRangeException("sourceLength");
 			}
@@ -46,7 +47,7 @@ namespace Melnoro.Native
 				throw new ArgumentOutOfRangeException("targetOffset");
 			}
 
-			if (targetOffset + targetLength > targetSize)
+			if (targetLength > targetSize - targetOffset)
 			{
 				throw new ArgumentOutOfRangeException("targetLength");
 			}

@@ -70,6 +70,10 @@ namespace Melnoro.Tests
 
                 Assert.False(Algorithms.Decompress(algorithm, compressed, 0, size, restored, 0, (ulong)data.Length), algorithm.ToString());
             }
+
+            // Spans whose end lies past the array, however large the length.
+            Assert.Throws<ArgumentOutOfRangeException>(() => Common.Validate(data, 1, ulong.MaxValue, data, 0, 1));
+            Assert.Throws<ArgumentOutOfRangeException>(() => Common.Validate(data, 0, 1, data, 1, ulong.MaxValue));
         }
 
         [Fact]
@@ -94,6 +98,26 @@ namespace Melnoro.Tests
                 ParallelFileCompressor.DecompressTo(packed, target);
                 Assert.Equal(data, target.ToArray());
             }
+
+            // A target that can't be created, a file cut short and a garbled one end in errors,
+            // not in waits or wrong data.
+            using (var compressor = new ParallelFileCompressor(source, Path.Combine(folder, "missing", "game.pak.phxc")))
+            {
+                Assert.ThrowsAny<Exception>(() => compressor.Completion().Wait(TimeSpan.FromSeconds(20)));
+            }
+
+            byte[] whole = File.ReadAllBytes(packed);
+            File.WriteAllBytes(packed, whole.Take(whole.Length - 1000).ToArray());
+            var cut = System.Threading.Tasks.Task.Run(() => ParallelFileCompressor.DecompressTo(packed, Stream.Null));
+            Assert.ThrowsAny<Exception>(() => cut.Wait(TimeSpan.FromSeconds(20)));
+
+            for (int i = whole.Length - 2000; i < whole.Length - 1000; i++)
+            {
+                whole[i] ^= 0x5a;
+            }
+
+            File.WriteAllBytes(packed, whole);
+            Assert.ThrowsAny<Exception>(() => ParallelFileCompressor.Decompress(packed));
         }
 
         [Fact]
@@ -111,6 +135,11 @@ namespace Melnoro.Tests
                 byte[] part = data.Skip(chunk * 1024 * 1024).Take(1024 * 1024).ToArray();
                 Assert.Equal(System.Security.Cryptography.MD5.HashData(part), digests[chunk]);
             }
+
+            // A callback that says stop at the first of several chunks in one read is not asked again.
+            int asked = 0;
+            Assert.Single(ChunkedMD5Helper.GetMD5s(new MemoryStream(data), 1024, null, (digest, offset) => ++asked > 1));
+            Assert.Equal(1, asked);
         }
 
         [Fact]
