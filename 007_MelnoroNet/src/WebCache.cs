@@ -79,9 +79,18 @@ namespace Melnoro.Net
 			/// </summary>
 			public bool WebDownloadProcessor(byte[] sourceData, long totalLength, DateTime? expiry)
 			{
-				// Null data with a total of -1 before any data means the file is missing.
-				if (sourceData == null && totalLength < 0 && mTargetStream == null)
+				// Null data with a total of -1 and no expiry means the file is missing or its
+				// download failed: what was written of it is dropped.
+				if (sourceData == null && totalLength < 0 && !expiry.HasValue)
 				{
+					mTargetStream?.Dispose();
+					mTargetStream = null;
+					mWritten = 0;
+					if (!string.IsNullOrEmpty(LocalFile))
+					{
+						Pathing.SafeDelete(LocalFile);
+					}
+
 					WebCache.UpdateCacheStateError(this, SourceFile);
 					return true;
 				}

@@ -137,14 +137,16 @@ namespace Melnoro.Net
 
         /// <summary>
         /// Processor contract: it gets each chunk with the total length, and null data once at the
-        /// end. Returning false cancels the download. A negative expectedSize means the size is
-        /// unknown and is looked up with HEAD first.
+        /// end. Null data with a total of -1 and no expiry instead tells it that the file is
+        /// missing or its download failed. Returning false cancels the download. A negative
+        /// expectedSize means the size is unknown and is looked up with HEAD first.
         /// </summary>
         private static void Download(string url, long expectedSize, WebDownloadProcessor processor)
         {
             var totalLength = expectedSize;
             long written = 0;
             var continueProcessing = true;
+            var failed = false;
             // Content of unknown size expires after 30 seconds by default. Content of known size
             // has no expiry unless the server gives one.
             DateTime? expiry = (expectedSize < 0) ? DateTime.Now.AddSeconds(30) : default(DateTime?);
@@ -217,10 +219,28 @@ namespace Melnoro.Net
 
                         using (var stream = response.GetResponseStream())
                         {
+                            // A server that ignores the range sends the whole file again, so the
+                            // bytes already written are skipped.
+                            if (range == null && written > 0)
+                            {
+                                stream.ProcessRead(written, skipped => true);
+                            }
+
                             stream.ProcessRead(
                                 data =>
                                 {
-                                    var ret = processor(data, totalLength, expiry);
+                                    bool ret;
+                                    try
+                                    {
+                                        ret = processor(data, totalLength, expiry);
+                                    }
+                                    catch
+                                    {
+                                        // A processor that throws would throw again: no retry.
+                                        failed = true;
+                                        throw;
+                                    }
+
                                     // written advances only after the processor has taken the
                                     // chunk. It is the offset for the next range request.
                                     written += data.Length;
@@ -246,15 +266,22 @@ namespace Melnoro.Net
                     {
                         Log.WriteLine(Severity.Warning, "Range request: '{0}', written={1}, expectedSize={2}, totalLength={3}", request.Headers[HttpRequestHeader.Range], written.ToString("N0"), expectedSize.ToString("N0"), totalLength.ToString("N0"));
                     }
+                    // A file of unknown length can't be resumed, and the statuses GetFileInfo
+                    // takes for a missing file won't change on a retry.
+                    failed |= totalLength == -1 || (rsp != null && (rsp.StatusCode == HttpStatusCode.NotFound ||
+                                                                    rsp.StatusCode == HttpStatusCode.Unauthorized ||
+                                                                    rsp.StatusCode == HttpStatusCode.Forbidden ||
+                                                                    rsp.StatusCode == HttpStatusCode.Gone));
                     Thread.Sleep(1000);
                 }
                 catch (Exception ex)
                 {
                     Log.WriteLine(Severity.Warning, "Failed to download '{0}' from {1}: {2}", url, written, ex.Message);
                     Log.WriteException(Severity.Warning, ex);
+                    failed |= totalLength == -1;
                     Thread.Sleep(1000);
                 }
-            } while (continueProcessing && totalLength != -1 && written < totalLength);
+            } while (continueProcessing && !failed && totalLength != -1 && written < totalLength);
 
             try
             {
@@ -262,6 +289,11 @@ namespace Melnoro.Net
                 {
                     // Processor cancelled!
                     Log.WriteLine(Severity.Warning, "Downloading of '{0}' for {1} bytes cancelled!", url, totalLength);
+                }
+                else if (failed)
+                {
+                    Log.WriteLine(Severity.Error, "Failed to download '{0}' after {1} bytes!", url, written);
+                    processor(null, -1, default(DateTime?));
                 }
                 else if (totalLength != -1 && written != totalLength)
                 {

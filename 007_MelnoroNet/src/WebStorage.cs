@@ -93,28 +93,28 @@ namespace Melnoro.Net
         public override Stream OpenRead(string path, CancellationToken? cancellationToken, ref long fileSize)
         {
             ICachedFileInfo info = null;
-            using (var onCompleteEvent = new ManualResetEvent(false))
+            // Disposed only once set: after a cancellation the download still sets it when it ends.
+            var onCompleteEvent = new ManualResetEvent(false);
+            WebCache.QueueFileForDownload(path, fileSize, GetLocalFilePath(path, fileSize), null, (fileInfo) =>
             {
-                WebCache.QueueFileForDownload(path, fileSize, GetLocalFilePath(path, fileSize), null, (fileInfo) =>
-                {
-                    info = fileInfo;
-                    onCompleteEvent.Set();
-                });
+                info = fileInfo;
+                onCompleteEvent.Set();
+            });
 
-                // Index 0 is completion and index 1 is cancellation. WaitAny reports the lowest
-                // signalled index, so completion wins if both fire together.
-                var waitHandles = new WaitHandle[cancellationToken == null ? 1 : 2];
-                waitHandles[0] = onCompleteEvent;
-                if (cancellationToken != null)
-                {
-                    waitHandles[1] = cancellationToken.Value.WaitHandle;
-                }
+            // Index 0 is completion and index 1 is cancellation. WaitAny reports the lowest
+            // signalled index, so completion wins if both fire together.
+            var waitHandles = new WaitHandle[cancellationToken == null ? 1 : 2];
+            waitHandles[0] = onCompleteEvent;
+            if (cancellationToken != null)
+            {
+                waitHandles[1] = cancellationToken.Value.WaitHandle;
+            }
 
-                var handled = WaitHandle.WaitAny(waitHandles);
-                if (handled == 0)
-                {
-                    return info.GetStream(ref fileSize, cancellationToken);
-                }
+            var handled = WaitHandle.WaitAny(waitHandles);
+            if (handled == 0)
+            {
+                onCompleteEvent.Dispose();
+                return info.GetStream(ref fileSize, cancellationToken);
             }
 
             // Reached only when cancellation was signalled first.

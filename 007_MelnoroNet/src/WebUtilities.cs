@@ -104,8 +104,9 @@ namespace Melnoro.Net
         }
 
         /// <summary>
-        /// Blocks the calling thread until the download callback signals the end. Cancellation and
-        /// processor exceptions stop the download without throwing; only a size mismatch throws.
+        /// Blocks the calling thread until the download callback signals the end. Cancellation
+        /// stops the download without throwing; a processor exception or a size mismatch throws.
+        /// Returns the bytes written, with the expiry.
         /// </summary>
         public static Tuple<long, DateTime> CopyByteChunks (string url, string description, Func<byte[], bool> processor, long expectedFileSize, CancellationToken? cancellationToken)
         {
@@ -113,6 +114,7 @@ namespace Melnoro.Net
             bool mismatch = false;
             long reportedLength = -1;
             DateTime? reportedExpiry = null;
+            Exception processorException = null;
 
 
             using (ManualResetEvent waitEvent = new ManualResetEvent (false))
@@ -158,10 +160,11 @@ namespace Melnoro.Net
                                                             written += data.Length;
                                                         }
                                                     }
-                                                    catch
+                                                    catch (Exception ex)
                                                     {
-                                                        // The exception is swallowed here; the caller only
-                                                        // sees a download that stopped early.
+                                                        // Kept for the caller, which gets it once the
+                                                        // download has stopped.
+                                                        processorException = ex;
                                                         retVal = false;
                                                     }
 
@@ -188,11 +191,16 @@ namespace Melnoro.Net
                                                expectedFileSize,
                                                reportedLength));
                 }
+
+                if (processorException != null)
+                {
+                    throw new Exception (String.Format ("Failed to write '{0}' to {1}.", url, description), processorException);
+                }
             }
 
             // Without an expiry from the server, the data is given one hour, e.g. 10:00 now gives
             // 11:00.
-            return new Tuple<long, DateTime> (reportedLength, reportedExpiry.HasValue ? reportedExpiry.Value : DateTime.Now.AddHours (1.0));
+            return new Tuple<long, DateTime> (written, reportedExpiry.HasValue ? reportedExpiry.Value : DateTime.Now.AddHours (1.0));
         }
 
         /// <summary>

@@ -4,6 +4,8 @@ namespace Melnoro.Tests
     using System.IO;
     using System.Linq;
     using System.Text;
+    using System.Threading;
+    using System.Threading.Tasks;
     using Melnoro.Core;
     using Melnoro.Net;
     using Newtonsoft.Json.Linq;
@@ -27,6 +29,10 @@ namespace Melnoro.Tests
                 server.Files["/Game/data.pak"] = data;
                 server.CutShort["/Game/data.pak"] = true;
                 string url = server.Root + "Game/data.pak";
+                // Cut short too, by a server that then sends the whole file again.
+                server.Files["/Game/other.pak"] = data;
+                server.CutShort["/Game/other.pak"] = true;
+                server.IgnoreRange["/Game/other.pak"] = true;
 
                 IStorage storage = Storage.GetLocation(url);
                 Assert.IsType<WebStorage>(storage);
@@ -42,14 +48,54 @@ namespace Melnoro.Tests
                 // The cut answer was resumed where it broke off.
                 Assert.Contains(server.Ranges, range => range.StartsWith("bytes=") && range != "bytes=0-");
 
+                long otherSize = data.Length;
+                var other = Task.Run(() => storage.OpenRead(server.Root + "Game/other.pak", null, ref otherSize).ReadAllBytes());
+                Assert.True(other.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(data, other.Result);
+
                 string copy = Path.Combine(TestFolder.Create(), "copy", "data.pak");
                 long progress = 0;
                 storage.CopyTo(url, copy, data.Length, null, bytes => progress = bytes);
                 Assert.Equal(data, File.ReadAllBytes(copy));
                 Assert.Equal(data.Length, progress);
+                Assert.Equal(data.Length, WebUtilities.CopyLocal(url, copy, data.Length, null, null).Item1);
+                Assert.ThrowsAny<Exception>(() => WebUtilities.CopyByteChunks(url, "a full disk", chunk => throw new IOException("disk full"), data.Length, null));
 
                 long missingSize = -1;
                 Assert.Null(storage.OpenRead(server.Root + "Game/missing.pak", null, ref missingSize));
+            }
+        }
+
+        [Fact]
+        public void WebStorageEndsFailedDownloads()
+        {
+            using (var server = new TestServer())
+            {
+                IStorage storage = Storage.GetLocation(server.Root);
+
+                // Missing although its size is known, and cut short with no length to resume by.
+                server.Files["/Game/cut.pak"] = new byte[100_000];
+                server.CutShort["/Game/cut.pak"] = true;
+                server.NoLength["/Game/cut.pak"] = true;
+                var failed = Task.Run(() =>
+                {
+                    long missingSize = 3 << 20, cutSize = -1;
+                    return storage.OpenRead(server.Root + "Game/missing.pak", null, ref missingSize) == null &&
+                           storage.OpenRead(server.Root + "Game/cut.pak", null, ref cutSize) == null;
+                });
+                Assert.True(failed.Wait(TimeSpan.FromSeconds(30)));
+                Assert.True(failed.Result);
+
+                // A reader that gave up does not keep the others waiting.
+                server.Files["/Game/held.pak"] = new byte[1000];
+                var release = new ManualResetEventSlim();
+                server.Held["/Game/held.pak"] = release;
+                long size = 1000;
+                Assert.Throws<OperationCanceledException>(() => storage.OpenRead(server.Root + "Game/held.pak", new CancellationToken(true), ref size));
+                var other = new ManualResetEventSlim();
+                WebCache.QueueFileForDownload(server.Root + "Game/held.pak", 1000, null, null, info => other.Set());
+                release.Set();
+                Assert.True(other.Wait(TimeSpan.FromSeconds(30)));
             }
         }
 
