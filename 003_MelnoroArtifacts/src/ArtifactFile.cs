@@ -76,7 +76,8 @@ namespace Melnoro.Artifacts
 
 		public override int GetHashCode()
 		{
-			return this.RelativePath.GetHashCode();
+			// Without case, as Equals compares the paths.
+			return StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.RelativePath);
 		}
 
 		public bool Equals(ArtifactFile other)

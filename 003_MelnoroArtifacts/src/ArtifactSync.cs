@@ -83,7 +83,10 @@ namespace Melnoro.Artifacts
                     {
                         // After cancellation the remaining files are still enumerated but skipped,
                         // and the whole search counts as failed.
-                        successful = false;
+                        lock (localPath)
+                        {
+                            successful = false;
+                        }
                     }
                 });
                 return successful;
@@ -111,15 +114,17 @@ namespace Melnoro.Artifacts
         public static bool CompareLocal(this IArtifactProcessor processor, string localPath, string findExtraneousLocalFilesSearchPath, CancellationToken? cancellationToken, IEnumerable<Artifact> artifacts)
         {
             // Get all the files up front so they can be ordered by size:
-            var artifactFiles = artifacts.VerifyUniqueDataFiles().Where(file => processor.IncludeFileFilter == null || processor.IncludeFileFilter(file)).ToList();
+            var allArtifactFiles = artifacts.VerifyUniqueDataFiles().ToList();
+            var artifactFiles = allArtifactFiles.Where(file => processor.IncludeFileFilter == null || processor.IncludeFileFilter(file)).ToList();
 
             // Create a task that will handle searching for a ) the local files not verify are extraneous and b) find deployed paths that don't exist in the artifact:
             Task<bool> extraneousTask = null;
             // The extraneous search runs only when a search path is given, and it runs alongside
-            // verification.
+            // verification. Files left out by the include filter are still the artifact's, so
+            // they are never extraneous.
             if (!string.IsNullOrEmpty(findExtraneousLocalFilesSearchPath))
             {
-                extraneousTask = FindLocalFilesNotInArtifact(artifacts, artifactFiles, localPath, findExtraneousLocalFilesSearchPath, processor.Process, cancellationToken);
+                extraneousTask = FindLocalFilesNotInArtifact(artifacts, allArtifactFiles, localPath, findExtraneousLocalFilesSearchPath, processor.Process, cancellationToken);
             }
 
             var failedArtifacts = new List<Artifact>();
@@ -136,8 +141,13 @@ namespace Melnoro.Artifacts
                     {
                         if (cancellationToken.HasValue && cancellationToken.Value.IsCancellationRequested)
                         {
-                            // A cancelled thread stops pulling files. Files it never processes are
-                            // not added to the failed list.
+                            // A cancelled thread stops pulling files. The file it pulled counts as
+                            // failed, so a cancelled run never reports success.
+                            lock (failedArtifacts)
+                            {
+                                failedArtifacts.Add(artifactFile.Owner as Artifact);
+                            }
+
                             return;
                         }
 

@@ -186,12 +186,12 @@ namespace Melnoro.Artifacts
             }
 
             // Each chunk digest is checked as soon as it is computed, against the expected digest
-            // at index offset / ChunkSize. For example, offset 33554432 maps to index 2.
+            // at index offset / ChunkSize. For example, offset 33554432 maps to index 2. A chunk
+            // past the token's last digest is a mismatch too.
             IReadOnlyList<byte[]> computedMD5s = ChunkedMD5Helper.GetMD5s(stream, ChunkSize, cancellationToken, (digest, streamOffset) =>
             {
                 int n = (int)(streamOffset / ChunkSize);
-                byte[] md5 = mMD5s[n];
-                if(!md5.SequenceEqual(digest))
+                if(n >= mMD5s.Count || !mMD5s[n].SequenceEqual(digest))
                 {
                     return false;
                 }

@@ -1,7 +1,10 @@
 namespace Melnoro.Tests
 {
+    using System;
+    using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using System.Threading.Tasks;
     using Melnoro.Artifacts;
     using Melnoro.Core;
     using Melnoro.Net;
@@ -50,6 +53,10 @@ namespace Melnoro.Tests
                 AssertHoldsFiles(local);
                 Assert.False(File.Exists(Path.Combine(local, "data", "stale.pak")));
                 Assert.True(File.Exists(Path.Combine(local, "kept.ini")));
+
+                // A file the include filter leaves out is still the build's, not extraneous.
+                Assert.True(artifact.SyncTo(local, local, null, null, file => !file.RelativePath.EndsWith("Game.exe")));
+                AssertHoldsFiles(local);
             }
         }
 
@@ -58,7 +65,9 @@ namespace Melnoro.Tests
         {
             using (var server = new TestServer())
             {
-                string url = TestArtifacts.Serve(server, TestArtifacts.WriteV2(TestFolder.Create(), TestArtifacts.GameFiles()), "Game/" + BuildName);
+                var files = TestArtifacts.GameFiles();
+                files["empty.sav"] = new byte[0];
+                string url = TestArtifacts.Serve(server, TestArtifacts.WriteV2(TestFolder.Create(), files), "Game/" + BuildName);
                 Artifact artifact = Artifact.LoadFrom(url, BuildName);
                 Assert.True(artifact.IsValid);
 
@@ -66,7 +75,21 @@ namespace Melnoro.Tests
                 Assert.True(artifact.SyncTo(local));
 
                 AssertHoldsFiles(local);
+                Assert.Empty(File.ReadAllBytes(Path.Combine(local, "empty.sav")));
                 Assert.True(artifact.GetLocal(local).FastValidate());
+
+                // The include filter leaves out the empty file, and a source the server lacks
+                // leaves its files unwritten: both syncs end.
+                string filtered = TestFolder.Create();
+                Assert.True(Task.Run(() => artifact.SyncTo(filtered, null, null, null, file => file.FileSize > 0)).Wait(TimeSpan.FromSeconds(30)));
+                AssertHoldsFiles(filtered);
+                Assert.False(File.Exists(Path.Combine(filtered, "empty.sav")));
+
+                server.Files.TryRemove("/Game/" + BuildName + "/Source.blob", out _);
+                Artifact unserved = Artifact.LoadFrom(url, BuildName);
+                string incomplete = TestFolder.Create();
+                Assert.True(Task.Run(() => unserved.SyncTo(incomplete)).Wait(TimeSpan.FromSeconds(30)));
+                Assert.False(unserved.GetLocal(incomplete).FastValidate());
             }
         }
 
@@ -116,6 +139,27 @@ namespace Melnoro.Tests
 
             Assert.NotEqual(0, md5.CompareTo(chunked));
             Assert.Equal(-System.Math.Sign(md5.CompareTo(chunked)), System.Math.Sign(chunked.CompareTo(md5)));
+        }
+
+        [Fact]
+        public void ChunkedTokenRefusesStreamWithMoreChunks()
+        {
+            byte[] data = new byte[VerificationTokenChunkedMD5.ChunkSize + 10];
+            var token = new VerificationTokenChunkedMD5("18" + System.Convert.ToHexStringLower(System.Security.Cryptography.MD5.HashData(data.AsSpan(0, VerificationTokenChunkedMD5.ChunkSize))));
+
+            Assert.False(token.Verify(new MemoryStream(data), out IVerificationToken computed));
+            Assert.Equal(2, ((VerificationTokenChunkedMD5)computed).MD5s.Count);
+        }
+
+        [Fact]
+        public void FilesEqualInAnyCaseHashAlike()
+        {
+            var files = TestArtifacts.GameFiles();
+            ArtifactFile lower = Artifact.LoadFrom(TestArtifacts.WriteV1(TestFolder.Create(), files))["Game.exe"];
+            ArtifactFile upper = Artifact.LoadFrom(TestArtifacts.WriteV1(TestFolder.Create(), new Dictionary<string, byte[]> { ["GAME.EXE"] = files["Game.exe"] }))["GAME.EXE"];
+
+            Assert.Equal(lower, upper);
+            Assert.Contains(upper, new HashSet<ArtifactFile> { lower });
         }
     }
 }

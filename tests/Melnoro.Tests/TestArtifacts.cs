@@ -55,11 +55,18 @@ namespace Melnoro.Tests
             var targets = new List<object>();
             foreach (var file in files)
             {
+                if (file.Value.Length == 0)
+                {
+                    // An empty file has no chunk, and its token no digest.
+                    targets.Add(new { RelativePath = file.Key, FileSize = 0, MD5Chunks = "18", SourceReferences = new object[0] });
+                    continue;
+                }
+
                 byte[] compressed = Compress(file.Value);
                 chunks.Add(new { Algorithm = "Gzip", SourceOffset = blob.Length, CompressedSize = compressed.Length, TargetOffset = 0, UncompressedSize = file.Value.Length });
                 blob.Write(compressed, 0, compressed.Length);
                 // The chunk-size byte, 24 for 16 MiB chunks, then the MD5 of the one chunk.
-                targets.Add(new { RelativePath = file.Key, FileSize = file.Value.Length, MD5Chunks = "18" + Md5(file.Value), SourceReferences = new[] { new { SourceIndex = 0, ChunkIndices = new[] { targets.Count } } } });
+                targets.Add(new { RelativePath = file.Key, FileSize = file.Value.Length, MD5Chunks = "18" + Md5(file.Value), SourceReferences = new[] { new { SourceIndex = 0, ChunkIndices = new[] { chunks.Count - 1 } } } });
             }
 
             byte[] blobBytes = blob.ToArray();

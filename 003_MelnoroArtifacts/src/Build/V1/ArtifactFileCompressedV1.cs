@@ -103,7 +103,13 @@ namespace Melnoro.Artifacts.Build.V1
 			}
 			catch (Exception ex)
 			{
-				// The plain throw keeps the original stack trace after the failure is logged.
+				// The plain throw keeps the original stack trace after the failure is logged. An
+				// archive already acquired goes back to the cache first.
+				if (zip != null)
+				{
+					(Owner as ArtifactV1).ZipCache.ReleaseZipArchive(zip);
+				}
+
 				Log.WriteLine(Severity.Error, "Failed to open the zip entry '{0}' from '{1}'", RelativePath, StorageLocationVirtualization.Combine(Owner, SourceFiles[0]));
 				Log.WriteException(ex);
 				throw;

@@ -60,7 +60,17 @@ namespace Melnoro.Artifacts.Build.V1
             }
             else
             {
-                return new ZipArchive(zipFile.OpenRead(cancellationToken), ZipArchiveMode.Read);
+                // A damaged archive throws while its directory is read; its stream is closed then.
+                var stream = zipFile.OpenRead(cancellationToken);
+                try
+                {
+                    return new ZipArchive(stream, ZipArchiveMode.Read);
+                }
+                catch
+                {
+                    stream.Dispose();
+                    throw;
+                }
             }
         }
 

@@ -142,6 +142,10 @@ namespace Melnoro.Artifacts.Build.V2
 					}
 				}
 
+				// The references are grouped by source; the sync looks chunks up by their region, so
+				// they are put back in target order.
+				target.Chunks.Sort( ( a, b ) => a.Value.TargetOffset.CompareTo( b.Value.TargetOffset ) );
+
 				mFiles[target.RelativePath] = target;
 			}
 		}
@@ -320,7 +324,7 @@ namespace Melnoro.Artifacts.Build.V2
 				var root = new JsonTarget( source );
 
 				// Chunk indices are grouped under one reference per source, in the order they
-				// first appear. Reading rebuilds target.Chunks in that grouped order.
+				// first appear. Reading sorts target.Chunks back into target order.
 				foreach ( var pair in source.Chunks )
 				{
 					var sourceIndex = sourceMap[pair.Key];
@@ -390,9 +394,9 @@ namespace Melnoro.Artifacts.Build.V2
 				mCancellationToken = cancellationToken;
 				mExtraneousFileExcludeFilter = extraneousFileExcludeFilter;
 
-				// Zero-size files are included so they get truncated. The list is ordered largest
-				// first.
-				mSources = mArtifact.Files.Where( file => file.IsSourceFile || ( file.FileSize == 0 ) ).OrderByDescending( file => file.FileSize ).ToList();
+				// Zero-size files are included so they get truncated, unless includeFilter leaves
+				// them out. The list is ordered largest first.
+				mSources = mArtifact.Files.Where( file => file.IsSourceFile || ( file.FileSize == 0 && ( ( includeFilter == null ) || includeFilter( file ) ) ) ).OrderByDescending( file => file.FileSize ).ToList();
 				var targets = mArtifact.Files.Where( file => file.IsDataFile ).Where( file => ( includeFilter == null ) || includeFilter( file ) ).OfType<ArtifactFileV2Target>().ToList();
 				mProgress = new ProgressTracker( updateProgressCallback, artifact.IOLocation.AccessCostFactor, targets.Sum( file => file.FileSize ), targets.Count );
 				mTargets = targets.ToDictionary( file => file, file => GetChunkStatusArray( file, localPath, mProgress ) );
@@ -648,9 +652,19 @@ namespace Melnoro.Artifacts.Build.V2
 			{
 				byte[] compressedData = null;
 
-				using ( var sourceStream = source.OpenRead( mCancellationToken ) )
+				try
 				{
-					compressedData = sourceStream.ReadAllBytes();
+					using ( var sourceStream = source.OpenRead( mCancellationToken ) )
+					{
+						compressedData = sourceStream.ReadAllBytes();
+					}
+				}
+				catch ( Exception ex )
+				{
+					// The source's chunks stay unwritten, as for a chunk that fails to decompress,
+					// and the slot and the pending count below are still released.
+					Log.WriteLine( Severity.Error, "Failed to read '{0}'.", source.RelativePath );
+					Log.WriteException( ex );
 				}
 
 				StorageLocationVirtualization.Discard( mArtifact, source.RelativePath );
