@@ -206,6 +206,12 @@ namespace Melnoro.Diff
                                 Log.WriteLine(Severity.Error, "Failed to download '{0}'!", targetPath);
                             }
                         }
+                        catch (Exception ex)
+                        {
+                            // A callback that throws is reported as a failed download too.
+                            Log.WriteLine(Severity.Error, "Failed to download '{0}'!", targetPath);
+                            Log.WriteException(ex);
+                        }
                         finally
                         {
                             // Signalled in finally so the final wait also ends when the callback
@@ -460,8 +466,8 @@ namespace Melnoro.Diff
 
         /// <summary>
         /// Returns true when the target was produced or already up to date. Returns false for
-        /// SourceDeleted, which is not counted as progress. The up-to-date check is skipped for
-        /// deletions.
+        /// SourceDeleted, which is not counted as progress, and for a Copy or Patch whose source
+        /// is missing. The up-to-date check is skipped for deletions.
         /// </summary>
         private static bool ExecutePatchAction(string patchDirectory, string oldDirectory, string newDirectory, PatchAction action, FileData oldFile, FileData newFile)
         {
@@ -489,6 +495,7 @@ namespace Melnoro.Diff
                     {
                         Log.WriteLine(Severity.Error, "The source file '{0}' does not exist to copy to '{1}'!",
                             oldPath, newPath);
+                        return false;
                     }
 
                     if (oldFile.FileSize != action.Source.Size ||
@@ -522,6 +529,7 @@ namespace Melnoro.Diff
                     {
                         Log.WriteLine(Severity.Error, "The source file '{0}' does not exist to copy to '{1}'!",
                             oldPath, newPath);
+                        return false;
                     }
 
                     if (oldFile.FileSize != action.Source.Size ||

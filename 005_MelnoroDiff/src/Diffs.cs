@@ -444,9 +444,9 @@ namespace Melnoro.Diff
 			ParallelDifferencingEngine.AddParallelCompressor(
 				newFile,
 				mBaseOutputFileName,
-				_ =>
+				compressor =>
 				{
-					UpdateGeneratedDiffInfo(null, null, mBaseOutputFileName, true);
+					UpdateGeneratedDiffInfo(null, null, mBaseOutputFileName, compressor != null);
 				});
 
 			for (int i = 0; i < candidateSources.Length; ++i)
@@ -485,8 +485,9 @@ namespace Melnoro.Diff
 			// Keeps only the smallest output on disk. A smaller result deletes the previous
 			// winner, any other result is deleted at once, and equal sizes keep the earlier one.
 			// mLastFileSize starts at Int64.MaxValue, so the first existing output always wins.
-			// Signal runs on every path, which releases the waiting getters.
-			if (successful)
+			// Signal runs on every path, which releases the waiting getters. A success that left
+			// no output counts as a failure.
+			if (successful && File.Exists(outputFile))
 			{
 				lock (mBaseOutputFileName)
 				{
@@ -526,9 +527,8 @@ namespace Melnoro.Diff
 				Pathing.SafeDelete(outputFile);
 				Pathing.SafeDelete(outputFile + ".tmp");
 
-				// Only differencing callbacks pass false, and they always supply an algorithm, so
-				// Value is present here.
-				Log.WriteLine(Severity.Warning, "Failed to generate diff '{0}' for '{1}' using {2}", outputFile, mNewFileName.RelativePath, algorithm.Value);
+				// A failed compression passes no algorithm, and is named as compression.
+				Log.WriteLine(Severity.Warning, "Failed to generate diff '{0}' for '{1}' using {2}", outputFile, mNewFileName.RelativePath, algorithm?.ToString() ?? "compression");
 			}
 
 			// Mask the operation...
@@ -656,7 +656,8 @@ namespace Melnoro.Diff
 					isBestFitJob =>
 					{
 						// Exceptions are swallowed so WorkComplete below always releases the
-						// booked memory and worker slot.
+						// booked memory and worker slot; a failure still reports, with no
+						// compressor, so the output's waiters are released.
 						try
 						{
 							Log.WriteLine("Compressing '{0}' to '{1}'...", source.RelativePath, target);
@@ -669,6 +670,7 @@ namespace Melnoro.Diff
 						}
 						catch
 						{
+							onComplete(null);
 						}
 
 						WorkComplete(isBestFitJob, memUsage);
@@ -681,9 +683,9 @@ namespace Melnoro.Diff
 		/// </summary>
 		private static readonly long mAvailableMemoryToUse = (long)MemoryInfo.AvailablePhysicalMemory - 1024 * 1024 * 1024;
 		/// <summary>
-		/// Leaves one core free, so 8 cores give 7 workers.
+		/// Leaves one core free, so 8 cores give 7 workers; a single core still gets one.
 		/// </summary>
-		private static readonly int mDiffWorkerCount = Environment.ProcessorCount - 1;
+		private static readonly int mDiffWorkerCount = Math.Max(1, Environment.ProcessorCount - 1);
 		private static readonly ThreadedWorkers mDiffWorkers = new ThreadedWorkers(mDiffWorkerCount, "Differencers");
 		private static readonly object mMemoryInUseLock = new object();
 		private static readonly List<Tuple<long, DifferencingWork, Action<bool>>> mPendingWork = new List<Tuple<long, DifferencingWork, Action<bool>>>();
@@ -711,13 +713,14 @@ namespace Melnoro.Diff
 			lock (mMemoryInUseLock)
 			{
 				--mDiffWorkersInUse;
+				// Was this a best fit job? Counted down before the scheduling pass below, which
+				// reads both counts.
+				if (isBestFitJob)
+					--mBestFitWorkerCount;
+
 				// MemoryUpdate takes the same lock again, which a monitor allows on the owning
 				// thread. It then runs a scheduling pass, so freed memory is reused at once.
 				MemoryUpdate(reduceMemoryUsageBy);
-
-				// Was this a best fit job?
-				if (isBestFitJob)
-					--mBestFitWorkerCount;
 			}
 		}
 
