@@ -68,6 +68,8 @@ namespace CefSharp
     public interface ICallback
     {
         void Continue();
+
+        void Cancel();
     }
 
     public interface IRequestCallback

@@ -27,6 +27,12 @@ namespace Melnoro.Tests
         /// </summary>
         public static readonly string OldBuildFolder = GameFolder + "_2018-01-02_10-00-00_80000";
 
+        /// <summary>
+        /// A registered PatcherUI build whose name has no changelist, which the tracker's start
+        /// deletes in favour of the embedded one.
+        /// </summary>
+        public static readonly string UnversionedUIFolder = Path.Combine(Constants.ContentDirectory, "PatcherUI" + Guid.NewGuid().ToString("N"));
+
         public LauncherFixture()
         {
             Configuration.FilePath = Path.Combine(TestFolder.Create(), "Configuration.json");
@@ -41,6 +47,11 @@ namespace Melnoro.Tests
             game["location"] = build.RootPath;
             game["isUI"] = false.ToString();
             Directory.CreateDirectory(OldBuildFolder);
+            TestArtifacts.WriteV1(UnversionedUIFolder, TestArtifacts.GameFiles());
+            ArtifactState.UpdateDeployedArtifacts(UnversionedUIFolder, new ArtifactName("PatcherUI"));
+            Configuration ui = Configuration.Get("Artifacts").GetSubKey("PatcherUI");
+            ui["name"] = Path.GetFileName(UnversionedUIFolder);
+            ui["isUI"] = true.ToString();
 
             RuntimeHelpers.RunClassConstructor(typeof(ArtifactTracker).TypeHandle);
         }
@@ -49,6 +60,7 @@ namespace Melnoro.Tests
         {
             Pathing.SafeDelete(GameFolder);
             Pathing.SafeDelete(OldBuildFolder);
+            Pathing.SafeDelete(UnversionedUIFolder);
         }
     }
 
@@ -74,9 +86,16 @@ namespace Melnoro.Tests
     {
         public ManualResetEventSlim Continued { get; } = new ManualResetEventSlim();
 
+        public ManualResetEventSlim Cancelled { get; } = new ManualResetEventSlim();
+
         public void Continue()
         {
             Continued.Set();
+        }
+
+        public void Cancel()
+        {
+            Cancelled.Set();
         }
     }
 }

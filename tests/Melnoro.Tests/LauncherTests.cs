@@ -67,6 +67,18 @@ namespace Melnoro.Tests
         }
 
         [Fact]
+        public void SchemeRequestThatFailsIsCancelled()
+        {
+            var handler = new CachingRequestHandler(url => throw new IOException("The file can't be read."));
+            var callback = new TestCallback();
+
+            Assert.True(handler.ProcessRequestAsync(new TestRequest("artifact://PatcherUI/unreadable.html"), callback));
+
+            Assert.True(callback.Cancelled.Wait(TimeSpan.FromSeconds(20)));
+            Assert.False(callback.Continued.IsSet);
+        }
+
+        [Fact]
         public void ResourceSchemeServesManifestResources()
         {
             ResourceHandler configuration = Request("resource://PatcherUI/configuration.json");
@@ -100,6 +112,8 @@ namespace Melnoro.Tests
             Assert.Equal(LocalArtifactState.Verified, ArtifactTracker.GetState(LauncherFixture.GameKey));
             Assert.True(ArtifactTracker.Get(LauncherFixture.GameKey).FastValidate());
             Assert.False(Directory.Exists(LauncherFixture.OldBuildFolder));
+            Assert.False(Directory.Exists(LauncherFixture.UnversionedUIFolder));
+            Assert.Equal("PatcherUI_2018-05-23_23-14-39-34", ArtifactTracker.Get("PatcherUI").OriginalName);
         }
 
         [Fact]

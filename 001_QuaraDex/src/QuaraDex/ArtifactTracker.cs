@@ -214,11 +214,11 @@ namespace QuaraDex
                     return;
                 }
 
-                // A local PatcherUI with a changelist equal to or below the embedded one is
-                // deleted, so the embedded resource is used instead.
+                // A local PatcherUI with no changelist, or one equal to or below the embedded one,
+                // is deleted, so the embedded resource is used instead.
                 if (string.Equals(name, PatcherUI, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    if (mPatcherUIResource.Artifact.Changelist.HasValue && mPatcherUIResource.Artifact.Changelist.Value >= localArtifact.Changelist.Value)
+                    if (mPatcherUIResource.Artifact.Changelist.HasValue && mPatcherUIResource.Artifact.Changelist.Value >= localArtifact.Changelist.GetValueOrDefault())
                     {
                         Clean("The artifact for '{0}' at '{1}' is older than the embedded UI. Deleting...", name, localArtifactPath);
                         return;
@@ -367,7 +367,15 @@ namespace QuaraDex
 
                         Log.WriteLine("Deleting old artifact: '{0}'", path);
                         
-                        Directory.Delete(path, true);
+                        // A folder still in use is left for a later start.
+                        try
+                        {
+                            Directory.Delete(path, true);
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.WriteLine(Severity.Warn, "Failed to delete the directory '{0}': {1}", path, ex.Message);
+                        }
                     }
                 }
             }

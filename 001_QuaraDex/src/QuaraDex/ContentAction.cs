@@ -259,7 +259,7 @@ namespace QuaraDex
                 // thread is not signalled.
                 if(!inserted)
                 {
-                    Log.WriteLine(Severity.Warn, "Discarding the action for '{0}' '{1}': The target action to insert before ('{0}' '{1}') wasn't found (possibly cancelled?).", actionToInsert.Operation, actionToInsert.Name, target.Operation, target.Name);
+                    Log.WriteLine(Severity.Warn, "Discarding the action for '{0}' '{1}': The target action to insert before ('{2}' '{3}') wasn't found (possibly cancelled?).", actionToInsert.Operation, actionToInsert.Name, target.Operation, target.Name);
                     return;
                 }
             }
@@ -397,6 +397,9 @@ namespace QuaraDex
                 catch (Exception ex)
                 {
                     Log.WriteException(ex);
+                    // A confirmed action that failed is dropped too, so it does not run again.
+                    if (current.IsConfirmed)
+                        current = null;
                 }
             }
         }

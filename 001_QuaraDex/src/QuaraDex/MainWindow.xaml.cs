@@ -545,11 +545,15 @@ namespace QuaraDex
                     }
 
                     // The whitelist is replaced only when the configuration supplies one.
-                    // Otherwise the previous entries stay in effect.
+                    // Otherwise the previous entries stay in effect. IsPageAllowed reads it on
+                    // the browser's threads, under the same lock.
                     if (configuration.DomainWhitelist != null)
                     {
-                        mValidDomains.Clear();
-                        mValidDomains.AddRange(configuration.DomainWhitelist);
+                        lock (mValidDomains)
+                        {
+                            mValidDomains.Clear();
+                            mValidDomains.AddRange(configuration.DomainWhitelist);
+                        }
                     }
                 }
 
@@ -610,13 +614,16 @@ namespace QuaraDex
             // Whitelisted url scheme - everything is valid
             // Whitelisted exact domain - everything is valid
             // Whitelisted wildcared domain - looks for endsWith matching of domain
-            var result = mValidDomains.Count == 0
-                            || QuaraDex.CefSchemeHandlers.SchemeHandlerFactory.SupportsScheme(scheme)
-                            || mValidDomains.Contains(domain)
-                            || mValidDomains.Any(d => d[0] == '*' && d[1] == '.' && 
-                                                      (domain.EndsWith(d.Substring(1), StringComparison.InvariantCultureIgnoreCase) ||
-                                                       domain.Equals(d.Substring(2), StringComparison.InvariantCultureIgnoreCase)));
-            return result;
+            lock (mValidDomains)
+            {
+                var result = mValidDomains.Count == 0
+                                || QuaraDex.CefSchemeHandlers.SchemeHandlerFactory.SupportsScheme(scheme)
+                                || mValidDomains.Contains(domain)
+                                || mValidDomains.Any(d => d[0] == '*' && d[1] == '.' &&
+                                                          (domain.EndsWith(d.Substring(1), StringComparison.InvariantCultureIgnoreCase) ||
+                                                           domain.Equals(d.Substring(2), StringComparison.InvariantCultureIgnoreCase)));
+                return result;
+            }
         }
 
         //--------------------------------------------------------------

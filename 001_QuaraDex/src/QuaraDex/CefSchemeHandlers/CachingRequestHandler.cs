@@ -65,6 +65,13 @@ namespace QuaraDex.CefSchemeHandlers
                 base.SetResponse(url, mData);
                 callback.Continue();
             });
+            // A handler that throws, on a file that can't be read say, cancels the request
+            // instead of leaving it waiting.
+            task.ContinueWith(failed =>
+            {
+                Log.WriteException(failed.Exception);
+                callback.Cancel();
+            }, TaskContinuationOptions.OnlyOnFaulted);
 
             return true;
         }

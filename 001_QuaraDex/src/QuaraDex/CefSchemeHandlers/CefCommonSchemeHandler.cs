@@ -46,7 +46,9 @@ namespace QuaraDex.CefSchemeHandlers
             mRanges = new List<KeyValuePair<Int64, Int64>>();
             foreach (var rangeCouple in ranges)
             {
-                var lowBound = Int64.Parse(rangeCouple[0]);
+                // A suffix range such as "-500" asks for the last 500 bytes; ComputeRange takes
+                // it as a negative start.
+                var lowBound = String.IsNullOrEmpty(rangeCouple[0]) ? -Int64.Parse(rangeCouple[1]) : Int64.Parse(rangeCouple[0]);
                 var highBound = (rangeCouple.Length == 1 || String.IsNullOrEmpty(rangeCouple[1])) ? Int64.MaxValue : Int64.Parse(rangeCouple[1]);
                 mRanges.Add(new KeyValuePair<Int64, Int64>(lowBound, highBound));
                 Log.WriteLine(Severity.Diagnostic, @"Range request ({0}, {1}) of: {2}", lowBound, highBound, request.Url);
@@ -68,7 +70,7 @@ namespace QuaraDex.CefSchemeHandlers
         {
             if (range.Key < 0)
             {
-                return new KeyValuePair<Int64, Int64>(totalLength + range.Key, totalLength - 1);
+                return new KeyValuePair<Int64, Int64>(Math.Max(0, totalLength + range.Key), totalLength - 1);
             }
 
             return new KeyValuePair<Int64, Int64>(range.Key, Math.Min(range.Value, totalLength - 1));
@@ -114,6 +116,14 @@ namespace QuaraDex.CefSchemeHandlers
                 this.Headers.Add("Content-Range", String.Format("bytes {0}-{1}/{2}", range.Key, range.Value, data.Length));
                 this.Stream = new RangeStream(data.Data, range);
                 Log.WriteLine(Severity.Diagnostic, "Range response ({0}, {1}) of {2} bytes in: {3}", range.Key, range.Value, data.Length, url);
+            }
+            else if (ranges.Length == 0)
+            {
+                // Every range starts past the data, so none can be served.
+                this.StatusCode = 416;
+                this.ResponseLength = 0;
+                this.Headers.Add("Content-Range", String.Format("bytes */{0}", data.Length));
+                this.Stream = new MemoryStream();
             }
             else
             {

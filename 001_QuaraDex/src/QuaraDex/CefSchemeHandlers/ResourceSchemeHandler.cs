@@ -23,7 +23,10 @@ namespace QuaraDex.CefSchemeHandlers
 
             RequestResponseData rrd = new RequestResponseData();
             rrd.MimeType = MimeTypes.GetMimeType(uri.AbsolutePath);
-            rrd.Data = ri.GetStream().ReadAllBytes();
+            using (var stream = ri.GetStream())
+            {
+                rrd.Data = stream.ReadAllBytes();
+            }
 
             return rrd;
         }

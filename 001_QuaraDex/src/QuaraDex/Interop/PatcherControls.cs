@@ -229,7 +229,8 @@ namespace QuaraDex.Interop
         
         private static String GetLocaleFromParams(String args)
         {
-            var match = GetLocalParam.Match(args);
+            // Launches without arguments have no locale.
+            var match = GetLocalParam.Match(args ?? String.Empty);
             if (!match.Success)
             {
                 return null;
