@@ -14,11 +14,9 @@ namespace Melnoro.Native
 
 		void Cleanup()
 		{
-			DiffPrepInterface* intrface = mInterface;
-
-			if (intrface != null)
+			if (mInterface != null)
 			{
-				NativeMethods.BS_DiffPrepFree(intrface);
+				NativeMethods.BS_DiffPrepFree(mInterface);
 
 				// Clearing the pointer makes repeated Dispose calls skip the native free.
 				mInterface = null;

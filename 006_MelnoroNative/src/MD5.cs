@@ -8,11 +8,9 @@ namespace Melnoro.Native
 
 		void Cleanup()
 		{
-			void* context = mContext;
-
-			if (context != null)
+			if (mContext != null)
 			{
-				NativeMethods.MD5_Free(context);
+				NativeMethods.MD5_Free(mContext);
 
 				mContext = null;
 			}
@@ -21,8 +19,6 @@ namespace Melnoro.Native
 		public MD5()
 		{
 			// If MD5_Initialize throws, the field stays null and the finalizer frees nothing.
-			mContext = null;
-
 			mContext = NativeMethods.MD5_Initialize();
 		}
 
