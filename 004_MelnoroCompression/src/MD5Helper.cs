@@ -10,12 +10,11 @@ namespace Melnoro.Compression
     public static class MD5Helper
     {
         private static readonly byte[] EmptyArray = new byte[0];
-        public const int MD5Length = 16; // 32 hex digitis.
+        public const int MD5Length = 16; // 32 hex digits.
 
         public static byte[] GetFileMD5(string file, CancellationToken? cancellationToken)
         {
-            var f = new FileInfo(file);
-            return f.GetMD5(cancellationToken);
+            return new FileInfo(file).GetMD5(cancellationToken);
         }
 
         public static byte[] GetMD5(this FileInfo file, CancellationToken? cancellationToken)
