@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 
@@ -56,7 +57,7 @@ namespace Melnoro.Net
 				{
 					// This looks to be some form of CloudFlare exception, attempt to report it.
 					// First, build the pairs for the telemetry event.
-					System.Collections.Generic.List<KeyedEntry> paramPairs = new System.Collections.Generic.List<KeyedEntry>();;
+					List<KeyedEntry> paramPairs = new List<KeyedEntry>();
 					paramPairs.Add(new KeyedEntry("uri", responseAsHttpWebResponse.ResponseUri));
 
 					foreach (string headerKey in responseAsHttpWebResponse.Headers.AllKeys)

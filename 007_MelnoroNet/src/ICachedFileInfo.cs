@@ -7,12 +7,12 @@ namespace Melnoro.Net
     // represents a file, either on disk or in memory
     public interface ICachedFileInfo
     {
-        /// <summary>
-        /// GetStream takes expectedLength by ref, so callers must pass a variable.
-        /// </summary>
         DateTime ExpiresOn { get; }
 
-        // get a stream from this file.
+        /// <summary>
+        /// Gets a stream from this file. It takes expectedLength by ref, so callers must pass a
+        /// variable.
+        /// </summary>
         Stream GetStream (ref long expectedLength, CancellationToken? cancellationToken);
     }
 }

@@ -39,11 +39,7 @@ namespace Melnoro.Net
 			public event Action<long> Progress;
 			public void ReportProgress(long totalBytesWritten)
 			{
-				Action<long> progressCopy = this.Progress;
-				if (progressCopy != null)
-				{
-					progressCopy(totalBytesWritten);
-				}
+				Progress?.Invoke(totalBytesWritten);
 			}
 
 			public Stream GetStream(ref long expectedLength, CancellationToken? cancellationToken)
@@ -145,9 +141,9 @@ namespace Melnoro.Net
 					}
 
 					// When the download gives no expiry, the content stays fresh for one hour.
-					DateTime tempTimeOut = expiry.HasValue ? expiry.Value : DateTime.Now.AddHours(1.0);
+					DateTime expiresOn = expiry.HasValue ? expiry.Value : DateTime.Now.AddHours(1.0);
 
-					WebCache.UpdateCacheState(this, SourceFile, Data, tempTimeOut);
+					WebCache.UpdateCacheState(this, SourceFile, Data, expiresOn);
 				}
 
 				return true;

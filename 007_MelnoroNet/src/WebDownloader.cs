@@ -214,8 +214,7 @@ namespace Melnoro.Net
                             ? DateTime.Now.AddSeconds(expirySeconds.Value)
                             : (totalLength < 0 ? DateTime.Now.AddSeconds(30) : default(DateTime?));
 
-                        var range = default(WebResponseRange);
-                        range = WebUtilities.GetResponseRange(response);
+                        var range = WebUtilities.GetResponseRange(response);
 
                         using (var stream = response.GetResponseStream())
                         {
