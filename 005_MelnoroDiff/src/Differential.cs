@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Melnoro.Diff;
 using Newtonsoft.Json;
 using System.IO;
 using Melnoro.Artifacts;
@@ -130,10 +129,10 @@ namespace Melnoro.Diff
                     var existingPath = CombineWithin(stagingDir, patch.Source.Filename);
                     Pathing.SafeDelete(existingPath);
 
-                    FileData target1 = null;
-                    if (filesByRelativePath.TryGetValue(patch.Source.Filename, out target1) &&
-                        target1.FileSize == patch.Source.Size &&
-                        target1.VerificationToken.EqualTo(patch.Source.Digest))
+                    FileData liveSource = null;
+                    if (filesByRelativePath.TryGetValue(patch.Source.Filename, out liveSource) &&
+                        liveSource.FileSize == patch.Source.Size &&
+                        liveSource.VerificationToken.EqualTo(patch.Source.Digest))
                     {
                         // The live file matches the expected source, so it gets staged below and
                         // the patch stays queued. A patch whose staged source already matched is
@@ -680,7 +679,6 @@ namespace Melnoro.Diff
 
             foreach (var pair in filesToDifference)
             {
-                var patchableFile = pair.Key;
                 var differences = pair.Value;
 
                 var patchRecord = PatchAction.From(differences, patchDirectory);

@@ -428,7 +428,7 @@ namespace Melnoro.Diff
 		/// </param>
 		public ParallelDifferencing([NotNull] FileData newFile, [NotNull] string outputBaseFile, [NotNull] params FileData[] candidateSources)
 		{
-			mNewFileName = newFile;
+			mNewFile = newFile;
 			mBaseOutputFileName = outputBaseFile;
 			mSelectedDiffFile = null;
 
@@ -493,15 +493,15 @@ namespace Melnoro.Diff
 				{
 					// Extract the length...
 					FileInfo patchInfo = new FileInfo(outputFile);
-					Log.WriteLine(Severity.Notice, "Completed diff '{0}' for '{1}' at {2} bytes.", patchInfo.FullName, mNewFileName.RelativePath, patchInfo.Length.ToString("N0"));
+					Log.WriteLine(Severity.Notice, "Completed diff '{0}' for '{1}' at {2} bytes.", patchInfo.FullName, mNewFile.RelativePath, patchInfo.Length.ToString("N0"));
 
 					// Is this file smaller than one I've already found?
 					if (patchInfo.Exists && patchInfo.Length < mLastFileSize)
 					{
 						if (mLastFileSize != Int64.MaxValue)
-							Log.WriteLine(Severity.Notice, "Using diff '{0}' for '{1}', it is {2} bytes smaller.", patchInfo.FullName, mNewFileName.RelativePath, (mLastFileSize - patchInfo.Length).ToString("N0"));
+							Log.WriteLine(Severity.Notice, "Using diff '{0}' for '{1}', it is {2} bytes smaller.", patchInfo.FullName, mNewFile.RelativePath, (mLastFileSize - patchInfo.Length).ToString("N0"));
 						else
-							Log.WriteLine(Severity.Notice, "Using diff '{0}' for '{1}', it is the first complete (so far).", patchInfo.FullName, mNewFileName.RelativePath);
+							Log.WriteLine(Severity.Notice, "Using diff '{0}' for '{1}', it is the first complete (so far).", patchInfo.FullName, mNewFile.RelativePath);
 
 						// Yeah, so let's remove the last file because it's now bigger than this one...
 						if (!String.IsNullOrEmpty(mSelectedDiffFile))
@@ -516,7 +516,7 @@ namespace Melnoro.Diff
 					// Nope... this file isn't as efficient...
 					else
 					{
-						Log.WriteLine(Severity.Notice, "Keeping diff '{0}' for '{1}', it is {2} bytes smaller.", mSelectedDiffFile, mNewFileName.RelativePath, (patchInfo.Length - mLastFileSize).ToString("N0"));
+						Log.WriteLine(Severity.Notice, "Keeping diff '{0}' for '{1}', it is {2} bytes smaller.", mSelectedDiffFile, mNewFile.RelativePath, (patchInfo.Length - mLastFileSize).ToString("N0"));
 						Pathing.SafeDelete(patchInfo.FullName);
 					}
 				}
@@ -528,7 +528,7 @@ namespace Melnoro.Diff
 				Pathing.SafeDelete(outputFile + ".tmp");
 
 				// A failed compression passes no algorithm, and is named as compression.
-				Log.WriteLine(Severity.Warning, "Failed to generate diff '{0}' for '{1}' using {2}", outputFile, mNewFileName.RelativePath, algorithm?.ToString() ?? "compression");
+				Log.WriteLine(Severity.Warning, "Failed to generate diff '{0}' for '{1}' using {2}", outputFile, mNewFile.RelativePath, algorithm?.ToString() ?? "compression");
 			}
 
 			// Mask the operation...
@@ -544,7 +544,7 @@ namespace Melnoro.Diff
 
 		#region Member Data
 
-		private readonly FileData mNewFileName;
+		private readonly FileData mNewFile;
 		private readonly string mBaseOutputFileName;
 
 		private PatchAlgorithm? mBestAlgorithm;
@@ -592,7 +592,7 @@ namespace Melnoro.Diff
 		{
 			get
 			{
-				return mNewFileName;
+				return mNewFile;
 			}
 		}
 
