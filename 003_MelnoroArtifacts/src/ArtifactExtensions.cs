@@ -308,10 +308,10 @@ namespace Melnoro.Artifacts
                 return false;
             }
 
-            bool IsRegularFile = artifact.IOLocation is Melnoro.Core.LocalStorage;
+            bool isRegularFile = artifact.IOLocation is Melnoro.Core.LocalStorage;
             foreach (var file in artifact.Files)
             {
-                if (IsRegularFile)
+                if (isRegularFile)
                 {
                     try
                     {

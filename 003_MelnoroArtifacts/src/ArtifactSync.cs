@@ -48,8 +48,8 @@ namespace Melnoro.Artifacts
                 var options = RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Compiled | RegexOptions.CultureInvariant;
                 // Anything under a "Saved" directory segment, with either slash style, is never
                 // reported.
-                var SkipMatchers = new Regex(".*[/\\\\]Saved[/\\\\].*", options);
-                var DeployMatchers = AntPaths.AntPathsAsRegex(artifacts.GetDeployedPaths()).ToArray();
+                var skipMatcher = new Regex(".*[/\\\\]Saved[/\\\\].*", options);
+                var deployMatchers = AntPaths.AntPathsAsRegex(artifacts.GetDeployedPaths()).ToArray();
 
                 Log.WriteLine("Searching for files not in the artifact that match these search patterns:");
                 foreach (var ant in artifacts.GetDeployedPaths().Select(ant => AntPaths.AntPathToRegexString(ant)))
@@ -65,18 +65,18 @@ namespace Melnoro.Artifacts
 
                         // A file is reported only if it is not under Saved, matches at least one
                         // deployed-path pattern, and is not part of the artifact.
-                        if (SkipMatchers.IsMatch(relativePath) || !DeployMatchers.Where(regex => regex.IsMatch(relativePath)).Any() || artifactFileSet.Contains(relativePath))
+                        if (skipMatcher.IsMatch(relativePath) || !deployMatchers.Where(regex => regex.IsMatch(relativePath)).Any() || artifactFileSet.Contains(relativePath))
                         {
                             return;
                         }
 
                         // The local file does not exist in the artifacts and was deployed by one, so treat it like an extraneous file to delete:
-                        var asf = processor(LocalFileStatus.NotInArtifact, null, localFile, cancellationToken);
+                        var processed = processor(LocalFileStatus.NotInArtifact, null, localFile, cancellationToken);
                         // Parallel bodies share "successful", so updates are serialized by locking
                         // on the localPath string object.
                         lock (localPath)
                         {
-                            successful = asf && successful;
+                            successful = processed && successful;
                         }
                     }
                     else
@@ -194,7 +194,7 @@ namespace Melnoro.Artifacts
                 // once, but only the count is checked.
                 lock (failedArtifacts)
                 {
-                    failedArtifacts.AddRange(new Artifact[] { artifactFile.Owner as Artifact });
+                    failedArtifacts.Add(artifactFile.Owner as Artifact);
                 }
             }
         }

@@ -34,13 +34,13 @@ namespace Melnoro.Artifacts
 			sourceToTargetOrdered.Sort((a, b) => Math.Sign(b.BytesMetric - a.BytesMetric));
 
 			HashSet<ArtifactFile> finished = new HashSet<ArtifactFile>();
-			foreach (var by in sourceToTargetOrdered)
+			foreach (var entry in sourceToTargetOrdered)
 			{
 				// make sure that we download the targets in order of decreasing size.
-				var targets = by.Targets;
+				var targets = entry.Targets;
 				targets.Sort((a, b) => Math.Sign(b.FileSize - a.FileSize));
 
-				mSourceToTargetMap.Add(by.Source, targets);
+				mSourceToTargetMap.Add(entry.Source, targets);
 				foreach (var target in targets)
 				{
 					// A target with several sources is queued once, under the largest of its
@@ -95,7 +95,6 @@ namespace Melnoro.Artifacts
 			{
 				foreach (var source in shouldUpdate)
 				{
-					var sourceObj = source;
 					// Prime runs outside the lock, because the progress callback takes mSyncLock.
 					// OnTargetReady fires once per primed source, so a target with two sources is
 					// reported twice.
@@ -103,9 +102,9 @@ namespace Melnoro.Artifacts
 					{
 						List<ArtifactFile> targets = null;
 						lock (mSyncLock)
-							targets = mSourceToTargetMap[sourceObj].ToList();
+							targets = mSourceToTargetMap[source].ToList();
 
-						PrimeProgress?.Invoke(sourceObj, targets, totalProgress);
+						PrimeProgress?.Invoke(source, targets, totalProgress);
 					}, () => OnTargetReady(target));
 				}
 			}

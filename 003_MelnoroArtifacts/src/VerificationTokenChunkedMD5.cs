@@ -32,7 +32,7 @@ namespace Melnoro.Artifacts
             // characters.
             if(hexString.Length < 2 || hexString.Length % 2 != 0 || (hexString.Length - 2) % (2 * MD5Helper.MD5Length) != 0)
             {
-                throw new ArgumentOutOfRangeException("hexString", string.Format("Expected 2 + n * {0} characters, got {1}.", 2 * 16, hexString.Length));
+                throw new ArgumentOutOfRangeException("hexString", string.Format("Expected 2 + n * {0} characters, got {1}.", 2 * MD5Helper.MD5Length, hexString.Length));
             }
             
             byte[] data = MD5Helper.HexStringToByteArray(hexString);
@@ -84,13 +84,13 @@ namespace Melnoro.Artifacts
                     throw new ArgumentNullException("md5s", "The list of md5s contains a null entry.");
                 }
 
-                int num = originalMd5.Length;
-                if(num != MD5Helper.MD5Length)
+                int length = originalMd5.Length;
+                if(length != MD5Helper.MD5Length)
                 {
-                    throw new ArgumentOutOfRangeException("data", string.Format("Expected {0} bytes, got {1}.", MD5Helper.MD5Length, num));
+                    throw new ArgumentOutOfRangeException("data", string.Format("Expected {0} bytes, got {1}.", MD5Helper.MD5Length, length));
                 }
-                byte[] md5 = new byte[num];
-                System.Array.Copy(originalMd5, md5, num);
+                byte[] md5 = new byte[length];
+                System.Array.Copy(originalMd5, md5, length);
                 copy.Add(md5);
             }
             mMD5s = copy;
@@ -168,11 +168,11 @@ namespace Melnoro.Artifacts
             }
             // The digests follow the size byte in chunk order, giving 1 + MD5Length * count
             // bytes.
-            int num2 = 1;
+            int offset = 1;
             foreach(byte[] current in mMD5s)
             {
-                System.Array.Copy(current, 0, array, num2, current.Length);
-                num2 += current.Length;
+                System.Array.Copy(current, 0, array, offset, current.Length);
+                offset += current.Length;
             }
             return array;
         }

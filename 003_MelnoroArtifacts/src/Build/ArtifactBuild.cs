@@ -11,7 +11,7 @@ namespace Melnoro.Artifacts.Build
 
         private static bool ArtifactExistsV2(IStorage location, string basePath)
         {
-            return location.Exists(basePath, "Manifest.bin");
+            return location.Exists(basePath, V2.ArtifactV2.ManifestFileName);
         }
 
         internal static bool ContainsArtifact(string basePath)

@@ -48,8 +48,8 @@ namespace Melnoro.Artifacts.Build.Local
         public override IEnumerable<ArtifactFile> Files =>
             Directory.EnumerateFiles(RootPath, "*", SearchOption.AllDirectories)
                 .Select(path => new FileInfo(path))
-                .Select(path => new ArtifactFileLocal(this,
-                    Core.Pathing.GetRelativePath(RootPath, path.FullName), path.Length,
+                .Select(file => new ArtifactFileLocal(this,
+                    Core.Pathing.GetRelativePath(RootPath, file.FullName), file.Length,
                     VerificationTokenNone.Get));
 
         public override ArtifactFile this[string relativePath]

@@ -133,7 +133,7 @@ namespace Melnoro.Artifacts.Build.V1
             // For example, a file "bin/app.exe" that is not in the default zip is read from
             // "bin/app.exe.zip" or from parts named "bin/app.exe.zip.part_..."; default-zip files
             // all share "Artifact.zip".
-            var oneZipName = mIsDefaultZip ? "Artifact.zip" : RelativePath + ".zip";
+            var oneZipName = mIsDefaultZip ? ArtifactV1.ArtifactFileName : RelativePath + ".zip";
             var multipartZipName = oneZipName + ".part_";
 
             // Matching and ordering ignore case. The exact name is a prefix of every part name, so

@@ -102,7 +102,7 @@ namespace Melnoro.Artifacts.Build.V1
         private static string GetArtifactFileStorageTypeIDs()
         {
             string allowedTypes = string.Empty;
-            foreach(ArtifactFileStorageType type in System.Enum.GetValues(typeof(ArtifactFileStorageType)).Cast<System.Enum>())
+            foreach(ArtifactFileStorageType type in System.Enum.GetValues(typeof(ArtifactFileStorageType)))
             {
                 // The IDs are concatenated inside a regex character class, so each must be a
                 // single character.

@@ -29,7 +29,7 @@ namespace Melnoro.Artifacts.Build.V2
 	internal class ArtifactV2 : ArtifactFileDictionary
 	{
 		private const int VerificationChunkSize = 16 * 1024 * 1024;
-		private readonly byte[] ManifesMagic = new byte[] { (byte)'P', (byte)'H', (byte)'X', (byte)'M' };
+		private readonly byte[] ManifestMagic = new byte[] { (byte)'P', (byte)'H', (byte)'X', (byte)'M' };
 		private byte[] mManifest = new byte[] { };
 		internal const string ManifestFileName = "Manifest.bin";
 
@@ -170,9 +170,9 @@ namespace Melnoro.Artifacts.Build.V2
 					throw new Exception( string.Format( "Not enough data in the manifest. Only {0} bytes were present.", bytes.Length ) );
 				}
 
-				for ( var i = 0; i < ManifesMagic.Length; ++i )
+				for ( var i = 0; i < ManifestMagic.Length; ++i )
 				{
-					if ( ManifesMagic[i] != bytes[i] )
+					if ( ManifestMagic[i] != bytes[i] )
 					{
 						throw new Exception( string.Format( "The manifest is not valid." ) );
 					}
@@ -215,7 +215,7 @@ namespace Melnoro.Artifacts.Build.V2
 			return ArtifactState.UpdateDeployedArtifacts( localPath, this );
 		}
 
-		private static FileStatus GetChunkStatusArray( ArtifactFileV2Target target, string localPath, ProgressTracker progress )
+		private static FileStatus CreateFileStatus( ArtifactFileV2Target target, string localPath, ProgressTracker progress )
 		{
 			var basePath = Path.GetFullPath( string.IsNullOrEmpty( localPath ) ? "." : localPath );
 			var fullPath = Path.GetFullPath( Path.Combine( basePath, target.RelativePath ) );
@@ -399,7 +399,7 @@ namespace Melnoro.Artifacts.Build.V2
 				mSources = mArtifact.Files.Where( file => file.IsSourceFile || ( file.FileSize == 0 && ( ( includeFilter == null ) || includeFilter( file ) ) ) ).OrderByDescending( file => file.FileSize ).ToList();
 				var targets = mArtifact.Files.Where( file => file.IsDataFile ).Where( file => ( includeFilter == null ) || includeFilter( file ) ).OfType<ArtifactFileV2Target>().ToList();
 				mProgress = new ProgressTracker( updateProgressCallback, artifact.IOLocation.AccessCostFactor, targets.Sum( file => file.FileSize ), targets.Count );
-				mTargets = targets.ToDictionary( file => file, file => GetChunkStatusArray( file, localPath, mProgress ) );
+				mTargets = targets.ToDictionary( file => file, file => CreateFileStatus( file, localPath, mProgress ) );
 
 				ConfigureExtraneousFiles( findExtraneousFilesPath );
 
