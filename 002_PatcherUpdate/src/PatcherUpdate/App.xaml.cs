@@ -26,15 +26,15 @@ namespace PatcherUpdate
         /// </summary>
         internal static string UpdateInfoFile => Path.Combine(ContentDirectory, "PendingPatcherUpdate.txt");
 
-        private static AnnotateLink mDateTimeAnnotater = null;
-        private static AnnotateLink mThreadAnnotater = null;
+        private static AnnotateLink mDateTimeAnnotator = null;
+        private static AnnotateLink mThreadAnnotator = null;
         private static FileLog mFileLog = null;
         private void Application_Startup(object sender, StartupEventArgs e)
         {
             // Prefixes each log message with the managed thread id padded to three digits, e.g.
             // "T007: ".
-            mThreadAnnotater = new AnnotateLink((logTag, messageFormat, message) => $"T{Thread.CurrentThread.ManagedThreadId:D3}: {message}");
-            mDateTimeAnnotater = new AnnotateLink(Log.DateTimeAnnotate);
+            mThreadAnnotator = new AnnotateLink((logTag, messageFormat, message) => $"T{Thread.CurrentThread.ManagedThreadId:D3}: {message}");
+            mDateTimeAnnotator = new AnnotateLink(Log.DateTimeAnnotate);
             mFileLog = FileLog.Create(SelfUpdateLog);
 
             Log.WriteLine("Running the patcher self-update (pid={0}) from: '{1}'", Process.GetCurrentProcess().Id, Assembly.GetEntryAssembly().Location);

@@ -23,8 +23,6 @@ namespace Melnoro.EmbeddedAssemblies
         {
             lock (mLock)
             {
-                // Value is unused.
-                var assemblyName = Assembly.GetEntryAssembly().GetName().Name;
                 if (mAssembliesZip == null)
                 {
                     // Opened once on first resolve and kept open for the life of the process,
@@ -62,8 +60,7 @@ namespace Melnoro.EmbeddedAssemblies
         {
             // GetOrAdd may call the loader more than once under contention; the lock inside keeps
             // the zip reads serial.
-            Assembly assembly = LoadedAssemblies.GetOrAdd(args.Name, LoadAssemblyFromEmbeddedResources);
-            return assembly;
+            return LoadedAssemblies.GetOrAdd(args.Name, LoadAssemblyFromEmbeddedResources);
         }
     }
 
