@@ -143,7 +143,7 @@ namespace QuaraDex
         /// </summary>
         static ArtifactTracker()
         {
-            Artifact patcherUI = Artifact.LoadFrom("resource://" + PatcherUI, "PatcherUI_2018-05-23_23-14-39-34");
+            Artifact patcherUI = Artifact.LoadFrom("resource://" + PatcherUI, Constants.PatcherUI_InternalVersion);
 
             mPatcherUIResource = new ArtifactInfo(PatcherUI, patcherUI, LocalArtifactState.Verified, ArtifactKind.UI, null);
             mRegistry = ConfigurationStorage.Get("Artifacts");
@@ -274,11 +274,11 @@ namespace QuaraDex
 
                     foreach (string pattern in new string[] { ".old*", ".patch", ".patched" })
                     {
-                        foreach (string taget in Directory.EnumerateDirectories(Path.GetDirectoryName(basePath), Path.GetFileName(basePath) + pattern, SearchOption.TopDirectoryOnly))
+                        foreach (string target in Directory.EnumerateDirectories(Path.GetDirectoryName(basePath), Path.GetFileName(basePath) + pattern, SearchOption.TopDirectoryOnly))
                         {
                             try
                             {
-                                Pathing.SafeDelete(taget);
+                                Pathing.SafeDelete(target);
                             }
                             catch
                             {
@@ -293,14 +293,14 @@ namespace QuaraDex
 
         private static void RefreshLocalArtifact(string name, ConfigurationStorage artifactKey)
         {
-            string localPath = artifactKey[RegKey_Location];
+            string remoteLocation = artifactKey[RegKey_Location];
             string artifactName = artifactKey[RegKey_Name];
             string isUI = artifactKey[RegKey_IsUI];
             bool parsed;
             // Only a value that parses as true selects UI.
             bool ui = !string.IsNullOrEmpty(isUI) && bool.TryParse(isUI, out parsed) && parsed;
 
-            RefreshLocalArtifact(name, artifactName, localPath, ui ? ArtifactKind.UI : ArtifactKind.Game);
+            RefreshLocalArtifact(name, artifactName, remoteLocation, ui ? ArtifactKind.UI : ArtifactKind.Game);
         }
 
         /// <summary>
@@ -717,7 +717,7 @@ namespace QuaraDex
         /// <param name="artifact"></param>
         /// <param name="cancellationToken"></param>
         /// <returns>True if the patch was successful.</returns>
-        private static bool AttemptPatchArtifact2(string name, string context, string targetDir, ArtifactName current, Artifact artifact, CancellationToken? cancellationToken)
+        private static bool AttemptPatchArtifact(string name, string context, string targetDir, ArtifactName current, Artifact artifact, CancellationToken? cancellationToken)
         {
             try
             {
@@ -764,7 +764,7 @@ namespace QuaraDex
 
                             // Every file under the install folder is hashed with chunked MD5. This
                             // list is the input the differential patch is applied against.
-                            targetFileList = FileCollection.GetFiles(targetDir, "**", string.Empty, VerificationTokenChunkedMD5.Compute, (Func<string, bool>)null,
+                            targetFileList = FileCollection.GetFiles(targetDir, "**", string.Empty, VerificationTokenChunkedMD5.Compute, null,
                                 (totalFiles, totalBytes) =>
                                 {
                                     lock (sync)
@@ -907,7 +907,7 @@ namespace QuaraDex
                     Directory.Exists(targetDir) &&
                     !current.BaseName.Equals(artifact.BaseName, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    result = AttemptPatchArtifact2(name, context, targetDir, current, artifact, cancellationToken);
+                    result = AttemptPatchArtifact(name, context, targetDir, current, artifact, cancellationToken);
                 }
 
                 // Fallback to syncing (inefficiently)

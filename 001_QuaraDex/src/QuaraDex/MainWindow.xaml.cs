@@ -63,9 +63,8 @@ namespace QuaraDex
                 for (int i=0; i<args.Length; ++i)
                 {
                     var arg = args[i];
-                    if (arg is string)
+                    if (arg is string stringArg)
                     {
-                        var stringArg = (arg as string);
                         // Only strings change, with each backslash doubled. Example: C:\a becomes
                         // C:\\a. Other argument types pass through unchanged.
                         result[i] = stringArg.Replace(@"\", @"\\");
@@ -143,16 +142,15 @@ namespace QuaraDex
             command.Append(scriptName)
                 .Append("(");
 
-            // The flag actually means "an argument was already written", so a separator precedes
-            // every argument but the first. The output goes only to the log.
-            var first = false;
+            // A separator precedes every argument but the first. The output goes only to the log.
+            var argumentWritten = false;
             foreach (var arg in args)
             {
-                if (first)
+                if (argumentWritten)
                 {
                     command.Append(", ");
                 }
-                first = true;
+                argumentWritten = true;
                 if (arg == null)
                 {
                     command.Append("null");

@@ -19,7 +19,6 @@ namespace Melnoro.EmbeddedAssemblies
 		{
 			lock (mLock)
 			{
-				string executingApp = Assembly.GetEntryAssembly().GetName().Name;
 				// The archive is opened once, on the first resolve, and stays open for the life of
 				// the process.
 				if (mAssembliesZip == null)
@@ -61,8 +60,7 @@ namespace Melnoro.EmbeddedAssemblies
 
 		internal static Assembly OnResolveAssembly(object sender, ResolveEventArgs args)
 		{
-			Assembly cachedAssembly = LoadedAssemblies.GetOrAdd(args.Name, LoadAssemblyFromEmbeddedResources);
-			return cachedAssembly;
+			return LoadedAssemblies.GetOrAdd(args.Name, LoadAssemblyFromEmbeddedResources);
 		}
 	}
 }

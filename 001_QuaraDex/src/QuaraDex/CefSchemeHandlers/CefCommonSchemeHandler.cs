@@ -41,7 +41,7 @@ namespace QuaraDex.CefSchemeHandlers
                 return false;
             }
 
-            var ranges = range.Split(',').Select(range_ => range_.Trim().Split('-'));
+            var ranges = range.Split(',').Select(part => part.Trim().Split('-'));
             mHasRanges = true;
             mRanges = new List<KeyValuePair<Int64, Int64>>();
             foreach (var rangeCouple in ranges)

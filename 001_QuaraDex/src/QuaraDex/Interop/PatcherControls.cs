@@ -12,7 +12,7 @@ namespace QuaraDex.Interop
     class PatcherControls :  IDisposable
     {
         private static readonly String GetLocaleParamString = @"(culture|locale)=(?<locale>[^\s'""]+)";
-        private static readonly Regex GetLocalParam = new Regex(GetLocaleParamString, RegexOptions.ExplicitCapture | RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        private static readonly Regex GetLocaleParam = new Regex(GetLocaleParamString, RegexOptions.ExplicitCapture | RegexOptions.Compiled | RegexOptions.CultureInvariant);
         private static MainWindow Window { get { return App.Get.Window; } }
         private ConfigurationStorage mPatcherConfig;
         private DateTime mLastRunAttempt = DateTime.Now;
@@ -230,7 +230,7 @@ namespace QuaraDex.Interop
         private static String GetLocaleFromParams(String args)
         {
             // Launches without arguments have no locale.
-            var match = GetLocalParam.Match(args ?? String.Empty);
+            var match = GetLocaleParam.Match(args ?? String.Empty);
             if (!match.Success)
             {
                 return null;
