@@ -20,7 +20,7 @@ namespace Melnoro.Tests
     {
         private static byte[] Embedded(string file)
         {
-            return File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "../../../../../001_QuaraDex/PatcherUI", file));
+            return File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "../../../../../QuaraDex/PatcherUI", file));
         }
 
         /// <summary>
