@@ -63,8 +63,7 @@ namespace Melnoro.Artifacts
         private static ArtifactName[] FilterArtifacts(IEnumerable<ArtifactName> currentArtifacts, IEnumerable<ArtifactName> filterArtifacts)
         {
             var newNames = new HashSet<string>(filterArtifacts.Select(name => name.Name), StringComparer.InvariantCultureIgnoreCase);
-            var resultArray = currentArtifacts.Where(name => !newNames.Contains(name.Name)).Concat(filterArtifacts).ToArray();
-            return resultArray;
+            return currentArtifacts.Where(name => !newNames.Contains(name.Name)).Concat(filterArtifacts).ToArray();
         }
 
         public static bool UpdateDeployedArtifacts(string localPath, IEnumerable<ArtifactName> artifactNames)

@@ -149,11 +149,9 @@ namespace Melnoro.Artifacts.Build.V1
         /// </summary>
         public override void Detach()
         {
-            var owner = Owner as ArtifactV1;
-            var zipCache = owner.ZipCache;
             // The cache belongs to the owning ArtifactV1, so this acts on the cache that OpenRead
             // uses for every file of that owner.
-            zipCache.Cleanup(true);
+            (Owner as ArtifactV1).ZipCache.Cleanup(true);
         }
 
         /// <summary>

@@ -174,7 +174,7 @@ namespace Melnoro.Artifacts.Build.V2
 				{
 					if ( ManifestMagic[i] != bytes[i] )
 					{
-						throw new Exception( string.Format( "The manifest is not valid." ) );
+						throw new Exception( "The manifest is not valid." );
 					}
 				}
 
