@@ -1113,7 +1113,7 @@ namespace Melnoro.Diff
 					ulong state = (ulong)mPendingWork.Count;
 					state <<= 32;
 					state |= (ulong)(mDiffWorkersInUse - mBestFitWorkerCount) << 16;
-					state |= (uint)mBestFitWorkerCount;
+					state |= mBestFitWorkerCount;
 
 					if (state != mLastReportActivity)
 					{
