@@ -106,13 +106,7 @@ namespace QuaraDex
 
         internal static void    RaiseProcessesRunningChanged(string name, bool areRunning)
         {
-            // Copy the delegate so an unsubscribe between the null check and the call cannot leave
-            // it null.
-            var ev = ProcessesRunningChanged;
-            if (ev != null)
-            {
-                ev(name, areRunning);
-            }
+            ProcessesRunningChanged?.Invoke(name, areRunning);
         }
 
         /// <summary>
